@@ -1,0 +1,8 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace ANNA;
+
+public sealed record VoiceAudio(byte[] Pcm, int SampleRate);

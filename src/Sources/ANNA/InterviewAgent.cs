@@ -1,0 +1,6 @@
+using System.Text.Json;
+
+namespace ANNA;
+
+public enum InterviewAction { AskNext, Clarify, Confirm, Finish }
+public sealed record InterviewDecision(InterviewAction Action, string Question = "", string Section = "", string TopicId = "");
