@@ -38,17 +38,17 @@ public sealed class GeminiLiveConnection : ILiveConnection, IAsyncDisposable
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(message);
         await sending.WaitAsync(token);
-        try { await socket.SendAsync(bytes.AsMemory(), WebSocketMessageType.Text, true, token); }
+        try { await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, token); }
         finally { sending.Release(); }
     }
     public async Task<JsonElement?> ReceiveAsync(CancellationToken token)
     {
         using var memory = new MemoryStream();
         var buffer = new byte[64 * 1024];
-        ValueWebSocketReceiveResult result;
+        WebSocketReceiveResult result;
         do
         {
-            result = await socket.ReceiveAsync(buffer.AsMemory(), token);
+            result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), token);
             if (result.MessageType == WebSocketMessageType.Close) return null;
             if (result.MessageType != WebSocketMessageType.Text || memory.Length + result.Count > 8 * 1024 * 1024)
                 throw new InvalidDataException("Ungültige Nachricht des Sprachdienstes.");

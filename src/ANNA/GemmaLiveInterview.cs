@@ -275,7 +275,7 @@ public sealed class GemmaLiveInterview : IInterviewRun
                     if (message.Value.TryGetProperty("usage", out var usage) &&
                         usage.TryGetProperty("seconds", out var seconds) &&
                         seconds.TryGetDouble(out var value) &&
-                        double.IsFinite(value) && value >= 0)
+                        !double.IsNaN(value) && !double.IsInfinity(value) && value >= 0)
                         VoiceSeconds = value;
                     if (Kind(message.Value) == "session.closed")
                     {

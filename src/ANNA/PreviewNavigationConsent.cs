@@ -25,7 +25,7 @@ internal static partial class PreviewCapture
                 foreach (var button in buttons)
                     if (!dialog.ClientRectangle.Contains(dialog.RectangleToClient(button.RectangleToScreen(button.ClientRectangle))))
                         throw new InvalidOperationException("Anamnesis selection clipped.");
-                if (expected == AnamnesisKind.NewPatient)
+                if (expected == AnamnesisKind.NewPatientForm)
                 {
                     using var image = new Bitmap(dialog.Width, dialog.Height);
                     dialog.DrawToBitmap(image, new(Point.Empty, image.Size));

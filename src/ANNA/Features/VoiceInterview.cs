@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace ANNA;
 
-public sealed record VoiceInterviewProgress(VoiceInterviewState State, string Message, Question? Question, string Answer = "");
+public sealed record VoiceInterviewProgress(VoiceInterviewState State, string Message, Question? Question = null, string Answer = "");
 
 public sealed class VoiceInterview : IInterviewRun
 {

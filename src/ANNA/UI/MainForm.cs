@@ -61,9 +61,9 @@ public sealed partial class MainForm:Form
  internal Action<AnamnesisRecord>? ArchiveObserverForChecks{get;set;}
  internal Func<AnamnesisRecord,string?>? AutomaticExportForChecks{get;set;}
 
- public MainForm(bool preview=false)
+ public MainForm(bool designMode=false)
  {
-  this.preview=preview;settings=new AnnaSettings();
+  preview=designMode;settings=new AnnaSettings();
   if(!preview)try
   {
    settings=new SettingsStore().Load();

@@ -133,7 +133,7 @@ sealed class SettingsForm : Form
         Add(export, exportDirectory, 56);
         var browse = AnnaTheme.Button("Ordner auswählen", () =>
         {
-            using var dialog = new FolderBrowserDialog { Description = "Zielordner für abgeschlossene Gespräche auswählen", UseDescriptionForTitle=true, SelectedPath=exportDirectory.Text };
+            using var dialog = new FolderBrowserDialog { Description = "Zielordner für abgeschlossene Gespräche auswählen", SelectedPath=exportDirectory.Text };
             if (dialog.ShowDialog(this) == DialogResult.OK) exportDirectory.Text = dialog.SelectedPath;
         }, false);
         browse.Name="browseConversationExport";

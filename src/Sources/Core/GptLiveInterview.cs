@@ -360,7 +360,7 @@ public sealed class GptLiveInterview:IInterviewRun
                 if(kind is "session.usage.updated"or"session.closed")
                 {
                     if(message.TryGetProperty("usage",out JsonElement usage)&&usage.TryGetProperty("seconds",out JsonElement seconds)&&
-                       seconds.TryGetDouble(out double text)&&double.IsFinite(text)&&text>=0)
+                       seconds.TryGetDouble(out double text)&&!double.IsNaN(text)&&!double.IsInfinity(text)&&text>=0)
                     {
                         VoiceSeconds=text;
                     }

@@ -81,7 +81,7 @@ public sealed partial class UpdateService : IDisposable
             }
             using Stream input = await response.Content.ReadAsStreamAsync(token);
             using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using FileStream file = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true);
+            using FileStream file = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true);
             created = true;
             long total = 0;
             byte[] bytes = new byte[81920];

@@ -30,5 +30,5 @@ public sealed record AnamnesisHeader(Guid Id, FormPatient Patient, string Kind, 
 {
     public string PatientKey => string.Join('|', Patient.LastName.Trim().Normalize().ToUpperInvariant(),
         Patient.FirstName.Trim().Normalize().ToUpperInvariant(),
-        DateTime.ParseExact(Patient.BirthDate, ["d.M.yyyy", "dd.MM.yyyy"], System.Globalization.CultureInfo.GetCultureInfo("de-DE")).ToString("yyyy-MM-dd"));
+        DateTime.ParseExact(Patient.BirthDate, ["d.M.yyyy", "dd.MM.yyyy"], System.Globalization.CultureInfo.GetCultureInfo("de-DE"), System.Globalization.DateTimeStyles.None).ToString("yyyy-MM-dd"));
 }
