@@ -31,7 +31,7 @@ public sealed class GeminiLiveConnection : ILiveConnection, IAsyncDisposable
         socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
         deadline.CancelAfter(TimeSpan.FromSeconds(15));
-        try { await socket.ConnectAsync(new Uri(Endpoint), deadline.Token); }
+        try { await socket.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("ANNA_VOICE_ENDPOINT") ?? Endpoint), deadline.Token); }
         catch (WebSocketException) { throw new IOException("Die Sytezo-Sprachverbindung ist nicht erreichbar. Bitte Lizenz, Guthaben und Verbindung prüfen."); }
     }
     public async Task SendAsync(object message, CancellationToken token)

@@ -63,6 +63,7 @@ public sealed class NewPatientQuestionnaire : UserControl
 
     public NewPatientQuestionnaire()
     {
+        Name = "newPatientQuestionnaire";
         Dock = DockStyle.Fill;
         BackColor = AnnaTheme.Canvas;
         layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(24), BackColor = AnnaTheme.Canvas };
@@ -82,12 +83,12 @@ public sealed class NewPatientQuestionnaire : UserControl
         question = new Label { Name = "formQuestion", Dock = DockStyle.Fill, Font = new Font("Segoe UI", 22, FontStyle.Bold), AutoSize = false, AutoEllipsis = false, TextAlign = ContentAlignment.TopLeft, Margin = Padding.Empty };
         head.Controls.Add(question, 0, 1);
         layout.Controls.Add(head, 0, 0);
-        questionHelp = new Label { Dock = DockStyle.Fill, AutoSize = false, Font = new Font("Segoe UI", 13), ForeColor = Color.DimGray, TextAlign = ContentAlignment.TopLeft, Margin = new Padding(0, 6, 0, 6) };
+        questionHelp = new Label { Name = "formQuestionHelp", Dock = DockStyle.Fill, AutoSize = false, Font = new Font("Segoe UI", 13), ForeColor = Color.DimGray, TextAlign = ContentAlignment.TopLeft, Margin = new Padding(0, 6, 0, 6) };
         layout.Controls.Add(questionHelp, 0, 1);
         validation = new Label { Dock = DockStyle.Top, Font = new Font("Segoe UI", 13), ForeColor = Color.Firebrick, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0, 6, 0, 6) };
         layout.Controls.Add(validation, 0, 2);
 
-        body = new Panel { Name = "formBody", Dock = DockStyle.Fill, AutoScroll = true, BackColor = AnnaTheme.Canvas };
+        body = new Panel { Name = "formAnswerArea", Dock = DockStyle.Fill, AutoScroll = true, BackColor = AnnaTheme.Canvas };
         body.Resize += BodyResized;
         body.SizeChanged += BodySizeChanged;
         otherArea = new Panel { Name = "formOtherArea", Dock = DockStyle.Fill, BackColor = AnnaTheme.Canvas, Margin = Padding.Empty };

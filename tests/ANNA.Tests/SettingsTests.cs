@@ -1,0 +1,156 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+
+namespace ANNA.Tests;
+
+public class SettingsTests
+{
+    [Fact]
+    public void SettingsRoundTripEncryptedWithDefaultsAppliedOnce()
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "ANNA-settings-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var store = new SettingsStore(directory);
+            var settings = store.Load();
+            Assert.Equal(43, settings.ConversationInstructions.Count);
+            var throat = settings.ConversationInstructions.Single(r => r.Name == "Halsschmerzen und Schluckbeschwerden").FollowUpQuestions.Split('\n');
+            Assert.Equal(7, throat.Length);
+            Assert.Contains(throat, q => q.Contains("Lymphknoten"));
+            settings.Email = "praxis@example.invalid"; settings.License = "ANNA-1234"; settings.Microphone = 0;
+            settings.TabletCodeHash = TabletLockCode.Create("0246"); settings.SetupCompleted = true; settings.IncludeUnremarkableFindings = false;
+            settings.NetworkTransfer = new WindowsNetworkOptions(@"\\server\praxis", "TXT") { Enabled = true };
+            settings.Privacy.Practice = "Praxis Dr. Test";
+            store.Save(settings);
+            Assert.DoesNotContain("praxis@example.invalid", File.ReadAllText(Directory.GetFiles(directory).Single()));
+            var loaded = new SettingsStore(directory).Load();
+            Assert.Equal(JsonSerializer.Serialize(settings), JsonSerializer.Serialize(loaded));
+        }
+        finally { Directory.Delete(directory, true); }
+    }
+
+    [Fact]
+    public void TabletCodeAcceptsOnlyTheConfiguredCode()
+    {
+        var hash = TabletLockCode.Create("0246");
+        Assert.DoesNotContain("0246", hash);
+        Assert.True(TabletLockCode.Matches(hash, "0246"));
+        Assert.False(TabletLockCode.Matches(hash, "1357"));
+    }
+
+    [Fact]
+    public void UnlockDialogRefusesWrongCodeAndTakesRecoveryCode()
+    {
+        using var dialog = new UnlockDialog(TabletLockCode.Create("0246"), new TabletUnlockGuard());
+        dialog.Show();
+        var code = (TextBox)dialog.Controls.Find("unlockCode", true).Single();
+        var accept = (Button)dialog.Controls.Find("acceptUnlock", true).Single();
+        code.Text = "1111"; accept.PerformClick();
+        Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
+        Assert.Contains("falsch", dialog.Controls.Find("unlockMessage", true).Single().Text);
+        code.Text = "2801"; accept.PerformClick();
+        Assert.Equal(DialogResult.OK, dialog.DialogResult);
+    }
+
+    [Fact]
+    public void GuardSlowsRepeatedWrongCodes()
+    {
+        var hash = TabletLockCode.Create("0246");
+        var guard = new TabletUnlockGuard();
+        Assert.False(guard.TryUnlock(hash, "1111"));
+        Assert.False(guard.TryUnlock(hash, "1112"));
+        Assert.Equal(TimeSpan.Zero, guard.Remaining);
+        Assert.False(guard.TryUnlock(hash, "1113"));
+        Assert.True(guard.Remaining > TimeSpan.FromSeconds(10));
+        Assert.False(guard.TryUnlock(hash, "0246"));
+    }
+
+    [Fact]
+    public async Task LicenceServiceRefusalIsReported()
+    {
+        var port = FreePort();
+        using var refusingService = new HttpListener();
+        refusingService.Prefixes.Add($"http://127.0.0.1:{port}/");
+        refusingService.Start();
+        var served = Task.Run(async () =>
+        {
+            var context = await refusingService.GetContextAsync();
+            var license = context.Request.Headers["X-EDDA-License"];
+            context.Response.StatusCode = 403;
+            context.Response.Close();
+            return license;
+        });
+        Environment.SetEnvironmentVariable("ANNA_LICENSE_URL", $"http://127.0.0.1:{port}/api/anna/lizenz");
+        try
+        {
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => AnnaLicense.VerifyAsync(new AnnaSettings { Email = "praxis@example.invalid", License = "anna-1234" }));
+            Assert.Contains("abgelehnt", error.Message);
+            Assert.Equal("ANNA-1234", await served);
+        }
+        finally { Environment.SetEnvironmentVariable("ANNA_LICENSE_URL", null); }
+    }
+
+    [Fact]
+    public async Task UnreachableLicenceServiceGivesGermanMessage()
+    {
+        Environment.SetEnvironmentVariable("ANNA_LICENSE_URL", $"http://127.0.0.1:{FreePort()}/api/anna/lizenz");
+        try
+        {
+            var error = await Assert.ThrowsAsync<HttpRequestException>(() => AnnaLicense.VerifyAsync(new AnnaSettings { Email = "praxis@example.invalid", License = "ANNA-1234" }));
+            Assert.Contains("nicht erreichbar", error.Message);
+        }
+        finally { Environment.SetEnvironmentVariable("ANNA_LICENSE_URL", null); }
+    }
+
+    [Fact]
+    public void WizardRecordsAndPlaysBackTheMicrophone()
+    {
+        var microphone = Path.GetTempFileName();
+        var speaker = Path.GetTempFileName();
+        File.WriteAllBytes(microphone, Enumerable.Range(0, 24_000).SelectMany(i => BitConverter.GetBytes((short)(12_000 * Math.Sin(i * 2 * Math.PI * 440 / 24_000)))).ToArray());
+        Environment.SetEnvironmentVariable("ANNA_SPEAKER_FILE", speaker);
+        try
+        {
+            using var wizard = new SetupWizard(new AnnaSettings());
+            wizard.Show();
+            wizard.PreviewStep(1);
+            var test = (Button)wizard.Controls.Find("testMicrophone", true).Single();
+            // Mono posts WinForms continuations to the thread that made the first form; this test thread runs them itself.
+            var posted = new UiThread();
+            SynchronizationContext.SetSynchronizationContext(posted);
+            string Run(string file)
+            {
+                Environment.SetEnvironmentVariable("ANNA_MICROPHONE_FILE", file);
+                test.PerformClick();
+                var deadline = DateTime.UtcNow.AddSeconds(15);
+                while (!test.Enabled && DateTime.UtcNow < deadline) { posted.Run(); Application.DoEvents(); Thread.Sleep(10); }
+                return wizard.Controls.Find("microphoneTestStatus", true).Single().Text;
+            }
+            Assert.Contains("Test abgeschlossen", Run(microphone));
+            Assert.True(new FileInfo(speaker).Length > 48_000);
+            Assert.Contains("nicht gestartet werden", Run(microphone + ".fehlt"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ANNA_MICROPHONE_FILE", null);
+            Environment.SetEnvironmentVariable("ANNA_SPEAKER_FILE", null);
+            File.Delete(microphone); File.Delete(speaker);
+        }
+    }
+
+    sealed class UiThread : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Work, object? State)> queue = new();
+        public override void Post(SendOrPostCallback work, object? state) => queue.Enqueue((work, state));
+        public void Run() { while (queue.TryDequeue(out var item)) item.Work(item.State); }
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+        finally { listener.Stop(); }
+    }
+}
