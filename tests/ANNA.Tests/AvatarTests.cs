@@ -9,19 +9,21 @@ namespace ANNA.Tests;
 public sealed class AvatarTests : IDisposable
 {
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-    readonly Form window = new() { ClientSize = new Size(440, 560), ShowInTaskbar = false };
-    readonly AnnaAvatar avatar = new();
+    Form window = null!;
+    AnnaAvatar avatar = null!;
 
-    public AvatarTests()
+    public AvatarTests() => Ui.Run(() =>
     {
+        window = new() { ClientSize = new Size(440, 560), ShowInTaskbar = false };
+        avatar = new();
         window.Controls.Add(avatar);
         window.Show();
         Application.DoEvents();
-    }
+    });
 
     public void Dispose()
     {
-        window.Dispose();
+        Ui.Run(window.Dispose);
         Environment.SetEnvironmentVariable("ANNA_VOICE_ENDPOINT", null);
     }
 
@@ -48,7 +50,7 @@ public sealed class AvatarTests : IDisposable
     }
 
     [Fact]
-    public void HeadMovesAndBlinksWhileRoomAndTorsoStayStill()
+    public void HeadMovesAndBlinksWhileRoomAndTorsoStayStill() => Ui.Run(() =>
     {
         using var first = Frame(0);
         using var later = Frame(1.3);
@@ -62,10 +64,10 @@ public sealed class AvatarTests : IDisposable
         var watch = Stopwatch.StartNew();
         for (var frame = 0; frame < 20; frame++) Frame(frame / 25.0).Dispose();
         Assert.True(watch.ElapsedMilliseconds / 20 < 40, "render budget");
-    }
+    });
 
     [Fact]
-    public void ThoughtBubbleWithMovingDotsOnlyWhileThinking()
+    public void ThoughtBubbleWithMovingDotsOnlyWhileThinking() => Ui.Run(() =>
     {
         using var idle = Frame(1.3);
         avatar.SetThinking(true);
@@ -79,10 +81,10 @@ public sealed class AvatarTests : IDisposable
         avatar.SetThinking(false);
         using var cleared = Frame(1.3);
         Assert.False(Differs(idle, cleared, avatar.ClientRectangle));
-    }
+    });
 
     [Fact]
-    public void PlaybackOpensTheMouthAndSilenceClosesIt()
+    public void PlaybackOpensTheMouthAndSilenceClosesIt() => Ui.Run(() =>
     {
         avatar.PreviewMouthOpening = 0;
         using var closed = Frame(1.3);
@@ -105,10 +107,10 @@ public sealed class AvatarTests : IDisposable
         Pump(120);
         avatar.SetSpeechPlayback(null);
         Assert.Equal(0, avatar.MouthOpening);
-    }
+    });
 
     [Fact]
-    public void TimerRunsOnlyWhileShownAndStopsWhenDisposed()
+    public void TimerRunsOnlyWhileShownAndStopsWhenDisposed() => Ui.Run(() =>
     {
         var frames = avatar.AnimationFrames;
         Pump(110);
@@ -121,10 +123,10 @@ public sealed class AvatarTests : IDisposable
         Assert.True(avatar.AnimationRunning);
         avatar.Dispose();
         Assert.False(avatar.AnimationRunning);
-    }
+    });
 
     [Fact]
-    public async Task MainWindowConversationMovesTheLipsUntilPaused()
+    public void MainWindowConversationMovesTheLipsUntilPaused() => Ui.Run(async () =>
     {
         using var router = new VoiceRouter(null);
         Environment.SetEnvironmentVariable("ANNA_VOICE_ENDPOINT", router.Start().ToString());
@@ -148,5 +150,5 @@ public sealed class AvatarTests : IDisposable
         await run;
         Assert.Equal("Befragung pausiert · Mikrofon aus", Field<Label>("state").Text);
         Assert.Equal(0, lips.MouthOpening);
-    }
+    });
 }

@@ -40,7 +40,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void UnlockDialogRefusesWrongCodeAndTakesRecoveryCode()
+    public void UnlockDialogRefusesWrongCodeAndTakesRecoveryCode() => Ui.Run(() =>
     {
         using var dialog = new UnlockDialog(TabletLockCode.Create("0246"), new TabletUnlockGuard());
         dialog.Show();
@@ -51,7 +51,7 @@ public class SettingsTests
         Assert.Contains("falsch", dialog.Controls.Find("unlockMessage", true).Single().Text);
         code.Text = "2801"; accept.PerformClick();
         Assert.Equal(DialogResult.OK, dialog.DialogResult);
-    }
+    });
 
     [Fact]
     public void GuardSlowsRepeatedWrongCodes()
@@ -104,7 +104,7 @@ public class SettingsTests
     }
 
     [Fact]
-    public void WizardRecordsAndPlaysBackTheMicrophone()
+    public void WizardRecordsAndPlaysBackTheMicrophone() => Ui.Run(() =>
     {
         var microphone = Path.GetTempFileName();
         var speaker = Path.GetTempFileName();
@@ -116,15 +116,12 @@ public class SettingsTests
             wizard.Show();
             wizard.PreviewStep(1);
             var test = (Button)wizard.Controls.Find("testMicrophone", true).Single();
-            // Mono posts WinForms continuations to the thread that made the first form; this test thread runs them itself.
-            var posted = new UiThread();
-            SynchronizationContext.SetSynchronizationContext(posted);
             string Run(string file)
             {
                 Environment.SetEnvironmentVariable("ANNA_MICROPHONE_FILE", file);
                 test.PerformClick();
                 var deadline = DateTime.UtcNow.AddSeconds(15);
-                while (!test.Enabled && DateTime.UtcNow < deadline) { posted.Run(); Application.DoEvents(); Thread.Sleep(10); }
+                while (!test.Enabled && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(10); }
                 return wizard.Controls.Find("microphoneTestStatus", true).Single().Text;
             }
             Assert.Contains("Test abgeschlossen", Run(microphone));
@@ -137,14 +134,7 @@ public class SettingsTests
             Environment.SetEnvironmentVariable("ANNA_SPEAKER_FILE", null);
             File.Delete(microphone); File.Delete(speaker);
         }
-    }
-
-    sealed class UiThread : SynchronizationContext
-    {
-        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Work, object? State)> queue = new();
-        public override void Post(SendOrPostCallback work, object? state) => queue.Enqueue((work, state));
-        public void Run() { while (queue.TryDequeue(out var item)) item.Work(item.State); }
-    }
+    });
 
     static int FreePort()
     {

@@ -18,7 +18,7 @@ public class UiKitTests
     }
 
     [Fact]
-    public void SummaryViewRendersReportTableAndKeepsText()
+    public void SummaryViewRendersReportTableAndKeepsText() => Ui.Run(() =>
     {
         const string report = "Anamnese\r\nBereich\tAngaben\r\nAllergien\t• Pollen {Birke}\r\n\t• Nüsse\r\n\r\nGesprächsverlauf";
         using var view = new SummaryView { Text = report, Font = new Font("Segoe UI", 12), Width = 600 };
@@ -29,10 +29,10 @@ public class UiKitTests
         Assert.Contains(@"\pard Gespr\'e4chsverlauf\par", view.Rtf);
         view.Clear();
         Assert.DoesNotContain(@"\trowd", view.Rtf);
-    }
+    });
 
     [Fact]
-    public void ConsentWarningReturnsOkOnlyThroughItsButton()
+    public void ConsentWarningReturnsOkOnlyThroughItsButton() => Ui.Run(() =>
     {
         using (var closed = new ConsentWarningDialog(["Hausarztwechsel"]))
         {
@@ -43,5 +43,5 @@ public class UiKitTests
         Assert.Contains("Hausarztwechsel", dialog.Controls.Find("consentWarningText", true).Single().Text);
         dialog.Shown += (_, _) => ((Button)dialog.Controls.Find("acknowledgeConsentWarning", true).Single()).PerformClick();
         Assert.Equal(DialogResult.OK, dialog.ShowDialog());
-    }
+    });
 }

@@ -46,7 +46,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void DownloadDialogIsOkOnlyWithAVerifiedFile()
+    public void DownloadDialogIsOkOnlyWithAVerifiedFile() => Ui.Run(() =>
     {
         using var service = Service(Msi);
         using (var refused = new UpdateDownloadForm(service, Release with { Sha256 = Hex(new byte[1]) }, Path.Combine(dir, "refused"), CancellationToken.None))
@@ -60,7 +60,7 @@ public sealed class UpdateTests : IDisposable
         using var download = new UpdateDownloadForm(service, Release, Path.Combine(dir, "verified"), CancellationToken.None);
         Assert.Equal(DialogResult.OK, download.ShowDialog());
         Assert.Equal(Msi, File.ReadAllBytes(download.DownloadPath!));
-    }
+    });
 
     [Fact]
     public void InstallScriptTakesTheArgumentsMainFormPasses()
