@@ -540,7 +540,7 @@ public sealed partial class MainForm:Form
   if(!running&&preview)running=displayState is VoiceInterviewState.Listening or
    VoiceInterviewState.Processing or VoiceInterviewState.Speaking;
   start.Visible=!FormMode&&!running&&patient!=null&&session?.IsComplete!=true;
-  pause.Visible=!FormMode&&running;pause.Enabled=running;
+  pause.Visible=false;
   root.RowStyles[3].Height=start.Visible||pause.Visible?76:0;
   summary.Visible=false;
   if(!FormMode&&session==null&&displayState==VoiceInterviewState.Ready)

@@ -221,11 +221,10 @@ public sealed class NewPatientQuestionnaire : UserControl
             var questionWidth = Math.Max(100, layout.ClientSize.Width - layout.Padding.Horizontal - 12);
             var questionHeight = TextHeight(question.Text, question.Font, questionWidth) + 8;
             var helpHeight = questionHelp.Text.Length == 0 ? 0 : TextHeight(questionHelp.Text, questionHelp.Font, questionWidth) + 6;
-            layout.RowStyles[1].Height = Math.Max(64, questionHeight + helpHeight);
+            layout.RowStyles[0].Height = 24 + questionHeight;
             var questionPanel = (TableLayoutPanel)question.Parent!;
             questionPanel.RowStyles[0].SizeType = questionPanel.RowStyles[1].SizeType = SizeType.Absolute;
-            questionPanel.RowStyles[0].Height = questionHeight;
-            questionPanel.RowStyles[1].Height = helpHeight;
+            questionPanel.RowStyles[1].Height = questionHeight;
             questionHelp.Visible = helpHeight > 0;
             layout.RowStyles[2].Height = validation.Text.Length == 0 ? 8 : TextHeight(validation.Text, validation.Font, questionWidth) + 10;
             layout.RowStyles[4].Height = Math.Max(30, TextHeight(status.Text, status.Font, questionWidth) + 8);
@@ -852,6 +851,7 @@ public sealed class NewPatientQuestionnaire : UserControl
     /// <summary>Supplies an anonymous preview that exercises the generalized forms and the complete report.</summary>
     public void ShowExample()
     {
+        privacySnapshot = PrivacyProvider();
         session = new FormQuestionnaireSession(definition, complaintsOnly)
         {
             Patient = PatientProvider() ?? new FormPatient("Erika", "Beispiel", "12.03.1980", "weiblich")
