@@ -245,7 +245,7 @@ sealed class SettingsForm : Form
     }
 
     static void Open(string url) { try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch (Win32Exception) { } }
-    static TextBox Entry(string value, string name) => new() { Name=name, Text = value, BorderStyle = BorderStyle.None, BackColor = Color.White, MaxLength=4000 };
+    internal static TextBox Entry(string value, string name) => new() { Name=name, Text = value, BorderStyle = BorderStyle.None, BackColor = Color.White, MaxLength=4000 };
     static TableLayoutPanel Stack(TabPage parent)
     {
         var panel = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, RowCount = 0 };

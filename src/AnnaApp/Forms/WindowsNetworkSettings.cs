@@ -4,7 +4,7 @@ namespace ANNA;
 public sealed class WindowsNetworkSettings : UserControl
 {
     private readonly FormCheckBox enabled = new() { Name = "networkTransferEnabled", Text = "Abgeschlossene Anamnesen in einen Netzwerkordner übertragen", BackColor = AnnaTheme.Canvas };
-    private readonly TextBox directory = Entry("networkDirectory"), user = Entry("networkWindowsUser"), password = Entry("networkPassword");
+    private readonly TextBox directory = SettingsForm.Entry("", "networkDirectory"), user = SettingsForm.Entry("", "networkWindowsUser"), password = SettingsForm.Entry("", "networkPassword");
     private readonly ComboBox format = new() { Name = "networkFormat", DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat };
     private readonly Label status = AnnaTheme.Label("", 11);
     private WindowsNetworkOptions saved = new();
@@ -34,8 +34,6 @@ public sealed class WindowsNetworkSettings : UserControl
         Controls.Add(layout);
         Saved(options);
     }
-
-    private static TextBox Entry(string name) => new() { Name = name, BorderStyle = BorderStyle.None, BackColor = Color.White, MaxLength = 4000 };
 
     public WindowsNetworkOptions Snapshot()
     {
