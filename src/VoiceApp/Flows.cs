@@ -192,7 +192,7 @@ public sealed class InterviewSession
             return text.ToString();
         }
         foreach (var group in questions.Where(q => Answers.TryGetValue(q.Id, out var answer) &&
-            answer.State == AnswerState.Answered && (IncludeUnremarkableFindings || !AnamnesisOutput.IsNegativeOnly(answer.Text)))
+            (answer.State != AnswerState.Answered || IncludeUnremarkableFindings || !AnamnesisOutput.IsNegativeOnly(answer.Text)))
             .GroupBy(q => q.Section))
         {
             text.AppendLine();

@@ -59,6 +59,19 @@ public sealed class VoiceConversationTests : IDisposable
         Assert.Contains("Grund: Befragung durch das Praxis-Team beendet.", session.Summary());
     }
 
+    [Fact]
+    public void SkippedAndUnclearAnswersStayInTheSummaryForStaff()
+    {
+        var session = new InterviewSession();
+        session.Submit("", AnswerState.Skipped);
+        session.Apply(new(InterviewAction.Ask, "Haben Sie weitere Beschwerden?", "Begleitbeschwerden"), session.Version);
+        session.Submit("", AnswerState.NotUnderstood);
+
+        var summary = session.Summary();
+        Assert.Contains("Was führt Sie zu uns? — Übersprungen; keine Aussage erhoben.", summary);
+        Assert.Contains("Haben Sie weitere Beschwerden? — Antwort unklar; bitte persönlich nachfragen.", summary);
+    }
+
     public void Dispose()
     {
         router?.Dispose();
