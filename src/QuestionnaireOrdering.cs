@@ -5,7 +5,7 @@ using System.Linq;
 namespace ANNA;
 
 /// <summary>Repräsentiert die Sprunglogik als Startfrage plus explizite
-/// Abschluss-Sentinelwerte und zeigt sie geordnet linear an (Issue #100).</summary>
+/// Abschluss-Sentinelwerte und zeigt sie geordnet linear an.</summary>
 public static class QuestionnaireOrdering
 {
 	const long End = long.MinValue;
