@@ -90,20 +90,20 @@ public static class QuestionnaireOrdering
 		.FirstOrDefault();
 	long? Ref(long id) => id == End ? null : id;
 	long root = best.Members is null ? selected : best.Root;
-	long Successor = best.Members is null ? Normalize(d, d.Node(root).NextTrue) : best.Join;
+	long successor = best.Members is null ? Normalize(d, d.Node(root).NextTrue) : best.Join;
 	var moved = best.Members ?? new HashSet<long> { selected };
 	if (moved.Contains(target)) return d;
-	if (moved.Count == d.Nodes.Count || d.StartNodeId == root && Successor == End)
+	if (moved.Count == d.Nodes.Count || d.StartNodeId == root && successor == End)
 		throw new InvalidDataException("Der ganze Fragebogen kann nicht hinter seinen Abschluss verschoben werden.");
 	// Von außen darf nur die Wurzel des verschobenen Blocks angesprungen werden.
-	foreach (var n in d.Nodes.Where(n => !moved.Contains(n.Id))) if (Next(d, n).Any(id => moved.Contains(id) && !(id == root))) throw new InvalidDataException("Diese Fragen haben gemeinsame Verzweigungen. Bitte ihre Folgefragen zuerst im Editor vereinfachen.");
+	foreach (var n in d.Nodes.Where(n => !moved.Contains(n.Id))) if (Next(d, n).Any(id => moved.Contains(id) && id != root)) throw new InvalidDataException("Diese Fragen haben gemeinsame Verzweigungen. Bitte ihre Folgefragen zuerst im Editor vereinfachen.");
 
 	foreach (var n in d.Nodes.Where(n => !moved.Contains(n.Id)))
 	{
-		if (Normalize(d, n.NextTrue) == root) n.NextTrue = Ref(Successor);
-		if (Normalize(d, n.NextFalse) == root) n.NextFalse = Ref(Successor);
+		if (Normalize(d, n.NextTrue) == root) n.NextTrue = Ref(successor);
+		if (Normalize(d, n.NextFalse) == root) n.NextFalse = Ref(successor);
 	}
-	if (d.StartNodeId == root) d.StartNodeId = Successor;
+	if (d.StartNodeId == root) d.StartNodeId = successor;
 	foreach (var n in d.Nodes.Where(n => !moved.Contains(n.Id)))
 	{
 		if (Normalize(d, n.NextTrue) == target) n.NextTrue = root;
@@ -112,8 +112,8 @@ public static class QuestionnaireOrdering
 	if (d.StartNodeId == target) d.StartNodeId = root;
 	foreach (var n in d.Nodes.Where(n => moved.Contains(n.Id)))
 	{
-		if (Normalize(d, n.NextTrue) == Successor) n.NextTrue = Ref(target);
-		if (Normalize(d, n.NextFalse) == Successor) n.NextFalse = Ref(target);
+		if (Normalize(d, n.NextTrue) == successor) n.NextTrue = Ref(target);
+		if (Normalize(d, n.NextFalse) == successor) n.NextFalse = Ref(target);
 	}
 	d.Validate(); d.Nodes = Ordered(d).ToList(); return d;
 }

@@ -128,8 +128,7 @@ public sealed class QuestionnaireEditor : Form
             catch (InvalidDataException ex) { feedback.Text = ex.Message; }
         };
 
-        var scrollable = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, ColumnCount = 1, Padding = new(20, 0, 8, 0) };
-        editor = scrollable;
+        editor = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, ColumnCount = 1, Padding = new(20, 0, 8, 0) };
         editor.ColumnStyles.Add(new(SizeType.Percent, 100));
         editor.RowCount = 0;
         Row("Fragetext", text, 84); Row("Zusatzinformation (optional)", help, 68);

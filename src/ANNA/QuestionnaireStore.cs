@@ -26,14 +26,14 @@ public sealed class QuestionnaireStore(string? directory = null)
     public void Save(bool complaints, FormQuestionnaireDefinition definition)
     {
         definition.Validate();
-        var final = JsonSerializer.Serialize(definition, JsonOptions);
-        FormQuestionnaireDefinition.Parse(final);
+        var json = JsonSerializer.Serialize(definition, JsonOptions);
+        FormQuestionnaireDefinition.Parse(json);
         Directory.CreateDirectory(DirectoryPath);
         var path = FilePath(complaints);
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            File.WriteAllText(temp, final);
+            File.WriteAllText(temp, json);
             if (File.Exists(path))
                 File.Copy(path, path + ".bak", true);
             File.Move(temp, path, true);
@@ -47,19 +47,19 @@ public sealed class QuestionnaireStore(string? directory = null)
     public static FormQuestionnaireDefinition Clone(FormQuestionnaireDefinition value) => FormQuestionnaireDefinition.Parse(JsonSerializer.Serialize(value, JsonOptions));
     public static FormQuestionnaireDefinition Default(bool complaints)
     {
-        var r = FormQuestionnaireDefinition.Load();
-        r.Nodes.RemoveAll(n => n.Id == 14);
-        r.Fields.RemoveAll(f => f.NodeId == 14);
+        var definition = FormQuestionnaireDefinition.Load();
+        definition.Nodes.RemoveAll(n => n.Id == 14);
+        definition.Fields.RemoveAll(f => f.NodeId == 14);
         if (complaints)
         {
-            r.StartNodeId = 490;
-            r.Nodes.RemoveAll(n => n.Key != "symptome");
-            r.Fields.RemoveAll(f => f.NodeId is null || r.Nodes.All(n => n.Id != f.NodeId));
-            r.IntroFieldIds = r.IgnoredFieldIds = [];
+            definition.StartNodeId = 490;
+            definition.Nodes.RemoveAll(n => n.Key != "symptome");
+            definition.Fields.RemoveAll(f => f.NodeId is null || definition.Nodes.All(n => n.Id != f.NodeId));
+            definition.IntroFieldIds = definition.IgnoredFieldIds = [];
         }
         else
         {
-            foreach (var n in r.Nodes.Where(n => n.Id is 3 or 6))
+            foreach (var n in definition.Nodes.Where(n => n.Id is 3 or 6))
             {
                 n.Kind = "zahl";
                 n.Minimum = FormMeasurements.Minimum(n.Id);
@@ -67,43 +67,43 @@ public sealed class QuestionnaireStore(string? directory = null)
                 n.DefaultValue = FormMeasurements.Initial(n.Id);
                 n.Unit = n.Id == 3 ? "cm" : "kg";
             }
-            foreach (var n in r.Nodes)
+            foreach (var n in definition.Nodes)
             {
-                if (r.IsTerminal(n.NextTrue)) n.NextTrue = 2000;
-                if (r.IsTerminal(n.NextFalse)) n.NextFalse = 2000;
+                if (definition.IsTerminal(n.NextTrue)) n.NextTrue = 2000;
+                if (definition.IsTerminal(n.NextFalse)) n.NextFalse = 2000;
             }
-            void Full(long id, string text, string kind, long next, long? no = null, decimal min = 0, decimal max = 1000, string unit = "") => r.Nodes.Add(new() { Id = id, Text = text, Kind = kind, Category = id < 2020 ? "Vorsorge" : "Lebensgewohnheiten", Key = "praxis", NextTrue = next, NextFalse = no ?? next, Minimum = min, Maximum = max, DefaultValue = min, Unit = unit });
-            Full(2000, "Ich wünsche einen Check-up.", "jn", 2010);
-            Full(2010, "Ich bitte um Überprüfung meines Impfschutzes.\nBitte bringen Sie uns Ihren Impfpass mit.", "jn", 2020);
-            Full(2020, "Ich bewege mich beruflich regelmäßig aktiv.", "jn", 2030);
-            Full(2030, "Ich bewege mich in meiner Freizeit regelmäßig aktiv.", "jn", 2040);
-            Full(2040, "Wie oft in der Woche bewegen Sie sich aktiv?", "zahl", 2050, null, 0, 7, "Tage/Woche");
-            Full(2050, "Wie viele Minuten bewegen Sie sich an diesen Tagen?", "zahl", 2060, null, 0, 1440, "Minuten/Tag");
-            Full(2060, "Ich rauche.", "jn", 2070, 2080);
-            Full(2070, "Wie viele Zigaretten rauchen Sie pro Tag?", "zahl", 2080, null, 0, 200, "Zigaretten/Tag");
-            Full(2080, "Trinken Sie regelmäßig Alkohol?", "jn", 2090, 1500);
-            Full(2090, "Wie viel Alkohol trinken Sie?\nBitte Getränk, Menge und Häufigkeit angeben.", "text", 1500);
+            void AddPracticeQuestion(long id, string text, string kind, long next, long? no = null, decimal min = 0, decimal max = 1000, string unit = "") => definition.Nodes.Add(new() { Id = id, Text = text, Kind = kind, Category = id < 2020 ? "Vorsorge" : "Lebensgewohnheiten", Key = "praxis", NextTrue = next, NextFalse = no ?? next, Minimum = min, Maximum = max, DefaultValue = min, Unit = unit });
+            AddPracticeQuestion(2000, "Ich wünsche einen Check-up.", "jn", 2010);
+            AddPracticeQuestion(2010, "Ich bitte um Überprüfung meines Impfschutzes.\nBitte bringen Sie uns Ihren Impfpass mit.", "jn", 2020);
+            AddPracticeQuestion(2020, "Ich bewege mich beruflich regelmäßig aktiv.", "jn", 2030);
+            AddPracticeQuestion(2030, "Ich bewege mich in meiner Freizeit regelmäßig aktiv.", "jn", 2040);
+            AddPracticeQuestion(2040, "Wie oft in der Woche bewegen Sie sich aktiv?", "zahl", 2050, null, 0, 7, "Tage/Woche");
+            AddPracticeQuestion(2050, "Wie viele Minuten bewegen Sie sich an diesen Tagen?", "zahl", 2060, null, 0, 1440, "Minuten/Tag");
+            AddPracticeQuestion(2060, "Ich rauche.", "jn", 2070, 2080);
+            AddPracticeQuestion(2070, "Wie viele Zigaretten rauchen Sie pro Tag?", "zahl", 2080, null, 0, 200, "Zigaretten/Tag");
+            AddPracticeQuestion(2080, "Trinken Sie regelmäßig Alkohol?", "jn", 2090, 1500);
+            AddPracticeQuestion(2090, "Wie viel Alkohol trinken Sie?\nBitte Getränk, Menge und Häufigkeit angeben.", "text", 1500);
         }
-        if (!complaints) Upgrade(r);
-        UpgradeMentalHealth(r);
-        PositionMentalHealth(r);
-        r.Validate();
-        return r;
+        if (!complaints) Upgrade(definition);
+        UpgradeMentalHealth(definition);
+        PositionMentalHealth(definition);
+        definition.Validate();
+        return definition;
     }
     internal static bool UpgradeMentalHealth(FormQuestionnaireDefinition result)
     {
         if (result.AppliedMigrations.Contains("2026-10-25-mental-health")) return false;
         var next = Math.Max(4000, result.Nodes.Select(n => n.Id).Concat(result.TerminalNodeIds).Max() + 1);
-        var nf = result.Fields.Select(f => f.Id).DefaultIfEmpty().Max() + 1;
-        FormQuestion Q(long key, string text, string kind, long? yes, long? no) => new() { Id = key, Text = text, Kind = kind, Category = "Psychische Gesundheit", Key = "symptome", NextTrue = yes, NextFalse = no };
+        var nextFieldId = result.Fields.Select(f => f.Id).DefaultIfEmpty().Max() + 1;
+        FormQuestion MentalHealthQuestion(long id, string text, string kind, long? yes, long? no) => new() { Id = id, Text = text, Kind = kind, Category = "Psychische Gesundheit", Key = "symptome", NextTrue = yes, NextFalse = no };
         foreach (var n in result.Nodes)
         { if (result.IsTerminal(n.NextTrue)) n.NextTrue = next; if (result.IsTerminal(n.NextFalse)) n.NextFalse = next; }
-        result.Nodes.Add(Q(next, "Hatten Sie in den vergangenen zwei Wochen Beschwerden, die Ihr seelisches Wohlbefinden betreffen?", "jn", next + 1, null));
-        result.Nodes.Add(Q(next + 1, "Welche Beschwerden haben Sie bemerkt?\nBitte wählen Sie die zutreffenden Angaben aus.", "node", next + 2, next + 2));
-        result.Nodes.Add(Q(next + 2, "Seit wann bestehen diese Beschwerden und wie häufig treten sie auf?", "text", next + 3, next + 3));
-        result.Nodes.Add(Q(next + 3, "Wie beeinträchtigen diese Beschwerden Ihren Alltag?", "text", null, null));
+        result.Nodes.Add(MentalHealthQuestion(next, "Hatten Sie in den vergangenen zwei Wochen Beschwerden, die Ihr seelisches Wohlbefinden betreffen?", "jn", next + 1, null));
+        result.Nodes.Add(MentalHealthQuestion(next + 1, "Welche Beschwerden haben Sie bemerkt?\nBitte wählen Sie die zutreffenden Angaben aus.", "node", next + 2, next + 2));
+        result.Nodes.Add(MentalHealthQuestion(next + 2, "Seit wann bestehen diese Beschwerden und wie häufig treten sie auf?", "text", next + 3, next + 3));
+        result.Nodes.Add(MentalHealthQuestion(next + 3, "Wie beeinträchtigen diese Beschwerden Ihren Alltag?", "text", null, null));
         foreach (var label in new[] { "Niedergeschlagenheit oder Traurigkeit", "Wenig Interesse oder Freude an Aktivitäten", "Antriebslosigkeit oder Erschöpfung", "Ängste oder schwer kontrollierbare Sorgen", "Plötzliche starke Angst oder Panikgefühle", "Innere Unruhe oder Anspannung", "Reizbarkeit", "Ein- oder Durchschlafprobleme", "Konzentrationsprobleme", "Veränderter Appetit", "Rückzug von sozialen Kontakten", "Gefühl der Überforderung" })
-            result.Fields.Add(new() { Id = nf++, NodeId = next + 1, Kind = "check", Label = label });
+            result.Fields.Add(new() { Id = nextFieldId++, NodeId = next + 1, Kind = "check", Label = label });
         result.AppliedMigrations.Add("2026-10-25-mental-health");
         result.Validate();
         return true;
@@ -123,8 +123,7 @@ public sealed class QuestionnaireStore(string? directory = null)
         var last = internals[0];
         if (last.NextTrue != last.NextFalse || last.NextFalse != entry.NextFalse) return false;
         var neuroExit = entry.NextFalse;
-        var currentExit = exits[0];
-        var exit = currentExit == entry.Id ? neuroExit : exits[0];
+        var exit = exits[0] == entry.Id ? neuroExit : exits[0];
         foreach (var node in result.Nodes.Where(n => !mentalIds.Contains(n.Id)))
         {
             if (node.NextTrue == entry.Id) node.NextTrue = neuroExit;
@@ -149,35 +148,34 @@ public sealed class QuestionnaireStore(string? directory = null)
     {
         if (result.AppliedMigrations.Contains("2026-10-24-family-operations")) return false;
         var next = Math.Max(3000, result.Nodes.Select(n => n.Id).Concat(result.TerminalNodeIds).DefaultIfEmpty().Max() + 1);
-        var nf = result.Fields.Select(f => f.Id).DefaultIfEmpty().Max() + 1;
-        var q = result.FieldsFor(300); if (q.Length == 0) q = FormQuestionnaireDefinition.Load().FieldsFor(300);
+        var nextFieldId = result.Fields.Select(f => f.Id).DefaultIfEmpty().Max() + 1;
+        var diseaseFields = result.FieldsFor(300); if (diseaseFields.Length == 0) diseaseFields = FormQuestionnaireDefinition.Load().FieldsFor(300);
         var inserted = new List<FormQuestion>();
         foreach (var relative in new[] { ("Ihres Vaters", "Vater"), ("Ihrer Mutter", "Mutter"), ("Ihrer Geschwister", "Geschwister") })
         {
             var yes = next++; var entry = next++;
             inserted.Add(new() { Id = yes, Text = $"Sind Ihnen Erkrankungen {relative.Item1} bekannt?", Kind = "jn", Category = $"Familienanamnese · {relative.Item2}", Key = "familie", NextTrue = entry, NextFalse = next });
             inserted.Add(new() { Id = entry, Text = "Welche Erkrankungen sind Ihnen bekannt?", Kind = "node", Category = $"Familienanamnese · {relative.Item2}", Key = "familie", NextTrue = next, NextFalse = next });
-            foreach (var item in q) result.Fields.Add(new() { Id = nf++, NodeId = entry, Label = item.Label, Kind = item.Kind, Either = item.Either, Or = item.Or });
+            foreach (var item in diseaseFields) result.Fields.Add(new() { Id = nextFieldId++, NodeId = entry, Label = item.Label, Kind = item.Kind, Either = item.Either, Or = item.Or });
         }
         var surgeryYes = next++; var surgeryEntry = next++;
         inserted.Add(new FormQuestion { Id = surgeryYes, Text = "Wurden bei Ihnen bereits Operationen durchgeführt?", Kind = "jn", Key = "operationen", Category = "Vorangegangene Operationen", NextTrue = surgeryEntry });
         inserted.Add(new FormQuestion { Id = surgeryEntry, Text = "In welchen Bereichen wurden Sie operiert?", Kind = "node", Key = "operationen", Category = "Vorangegangene Operationen" });
         foreach (var label in new[] { "Bauch / Verdauungsorgane", "Herz / Gefäße", "Knochen / Gelenke / Wirbelsäule", "Hals / Nase / Ohren", "Augen", "Haut / Weichteile", "Nieren / Harnwege", "Geschlechtsorgane / gynäkologische Operationen" })
-            result.Fields.Add(new() { Id = nf++, NodeId = surgeryEntry, Kind = "check", Label = label });
-        result.Fields.Add(new() { Id = nf++, NodeId = surgeryEntry, Kind = "eingabe", Label = "Sonstiges / nähere Angaben (z. B. Eingriff und Jahr)" });
+            result.Fields.Add(new() { Id = nextFieldId++, NodeId = surgeryEntry, Kind = "check", Label = label });
+        result.Fields.Add(new() { Id = nextFieldId++, NodeId = surgeryEntry, Kind = "eingabe", Label = "Sonstiges / nähere Angaben (z. B. Eingriff und Jahr)" });
         var exit = result.Nodes.Any(n => n.Id == 490) ? 490 : result.StartNodeId;
         foreach (var n in result.Nodes)
         {
             if (n.NextTrue == exit) n.NextTrue = inserted[0].Id;
             if (n.NextFalse == exit) n.NextFalse = inserted[0].Id;
         }
-        var oldStart = result.StartNodeId;
-        if (oldStart == exit) result.StartNodeId = inserted[0].Id;
+        if (result.StartNodeId == exit) result.StartNodeId = inserted[0].Id;
         inserted[^2].NextFalse = exit;
         inserted[^1].NextTrue = inserted[^1].NextFalse = exit;
         result.Nodes.AddRange(inserted);
-        var dr = result.Nodes.FirstOrDefault(n => n.Id == 10 && n.Kind == "jn" && n.Key == "medikamente");
-        if (dr is not null) dr.OffersMedicationPlan = true;
+        var medicationQuestion = result.Nodes.FirstOrDefault(n => n.Id == 10 && n.Kind == "jn" && n.Key == "medikamente");
+        if (medicationQuestion is not null) medicationQuestion.OffersMedicationPlan = true;
         foreach (var node in result.Nodes.Where(n => n.Id is 2020 or 2030 && n.Key == "praxis")) node.ActivityQuestion = true;
         foreach (var node in result.Nodes.Where(n => n.Id is 2040 or 2050 && n.Key == "praxis")) node.SkipIfNoActivity = true;
         result.AppliedMigrations.Add("2026-10-24-family-operations");
