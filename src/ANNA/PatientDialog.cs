@@ -156,7 +156,7 @@ Behandlungsunterlagen werden grundsätzlich zehn Jahre nach Abschluss der Behand
 Sie haben insbesondere Rechte auf Auskunft, Berichtigung, Löschung und Einschränkung der Verarbeitung sowie Datenübertragbarkeit, soweit die gesetzlichen Voraussetzungen erfüllt sind. Aufbewahrungspflichten können einer Löschung entgegenstehen. Ein Widerspruchsrecht besteht, soweit die Verarbeitung auf Art. 6 Abs. 1 Buchst. e oder f DSGVO beruht. Sie können sich bei einer Datenschutzaufsichtsbehörde beschweren, insbesondere: {Authority}
 
 Die Angaben im Fragebogen sind freiwillig; Vorname, Nachname, Geburtsdatum und Geschlecht sind zur Zuordnung in diesem Formular erforderlich. Sie können den Fragebogen auch mit dem Praxis-Team ausfüllen oder Angaben persönlich mitteilen. Fehlende medizinisch notwendige Angaben können die Behandlung erschweren. Die nachfolgenden Einwilligungen sind freiwillig und einzeln wählbar. Eine Ablehnung verhindert weder das Abschließen des Fragebogens noch Ihre Behandlung. Ein erforderlicher Austausch wird dann im Einzelfall besprochen.
-""".ReplaceLineEndings(System.Environment.NewLine);
+""".ReplaceLineEndings(Environment.NewLine);
 
     public string Document() => Information() + "\n\nFreiwillige Einwilligungen zum Datenaustausch\n"
                                 + ConsentIntro + "\n"
@@ -166,7 +166,7 @@ Die Angaben im Fragebogen sind freiwillig; Vorname, Nachname, Geburtsdatum und G
 public sealed record PrivacyConsent(bool[] Choices, DateTimeOffset RecordedAt, string DocumentText, string Signer, bool MissingChoicesReviewed = false)
 {
     public static string[] MissingTitles(bool[] choices) =>
-        PracticePrivacy.Choices.Where((_, i) => !(choices.ElementAtOrDefault(i)))
+        PracticePrivacy.Choices.Where((_, i) => !choices.ElementAtOrDefault(i))
             .Select(s => s.Split(':', 2)[0]).ToArray();
     public string DocumentHash => Convert.ToHexString(
         System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(DocumentText)));
@@ -232,12 +232,12 @@ internal sealed class PortraitMotion
     public unsafe void Draw(Bitmap source, Bitmap destination, RectangleF bounds, HeadPose pose)
     {
         Prepare(source.Size, bounds);
-        var screen = new Rectangle(Point.Empty, source.Size);
-        var readData = source.LockBits(screen, System.Drawing.Imaging.ImageLockMode.ReadOnly,
+        var frame = new Rectangle(Point.Empty, source.Size);
+        var readData = source.LockBits(frame, System.Drawing.Imaging.ImageLockMode.ReadOnly,
             System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
         try
         {
-            var writeData = destination.LockBits(screen, System.Drawing.Imaging.ImageLockMode.WriteOnly,
+            var writeData = destination.LockBits(frame, System.Drawing.Imaging.ImageLockMode.WriteOnly,
                 System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
             try
         {
@@ -264,8 +264,8 @@ internal sealed class PortraitMotion
                     var sy = Math.Clamp(y + weight * (pivot.Y + (-s * px + c * py) - y), 0f, height - 1.001f);
                     var left = (int)sx;
                     var top = (int)sy;
-                    var current = (uint*)((int*)((byte*)readData.Scan0 + top * readData.Stride) + left);
-                    var below = (uint*)((int*)((byte*)readData.Scan0 + (top + 1) * readData.Stride) + left);
+                    var current = (uint*)((byte*)readData.Scan0 + top * readData.Stride) + left;
+                    var below = (uint*)((byte*)readData.Scan0 + (top + 1) * readData.Stride) + left;
                     var fx = (uint)((sx - left) * 256);
                     var fy = (uint)((sy - top) * 256);
                     var k00 = (256 - fx) * (256 - fy);

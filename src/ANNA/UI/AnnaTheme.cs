@@ -141,7 +141,7 @@ public static class TopInputDialog
 {
     public static void Place(Form form)
     {
-        var area = Screen.FromControl((Control?)form.Owner ?? form).WorkingArea;
+        var area = Screen.FromControl(form.Owner ?? form).WorkingArea;
         form.Size = new(Math.Min(form.Width, area.Width), Math.Min(form.Height, area.Height));
         form.Location = new(area.Left + (area.Width - form.Width) / 2, area.Top);
     }

@@ -153,7 +153,7 @@ public sealed partial class MainForm:Form
   stage.Controls.Add(conversationHost,1,0);
   conversation=new(){Name="patientConversation",Dock=DockStyle.Fill,ColumnCount=1,RowCount=6,Margin=new(0)};
   conversation.ColumnStyles.Add(new(SizeType.Percent,100));
-  foreach(var size in new[]{new RowStyle(SizeType.Absolute,30),new RowStyle(SizeType.Absolute,4),new RowStyle(SizeType.Percent,58),new RowStyle(SizeType.Percent,42),new RowStyle(SizeType.Absolute,108),new RowStyle(SizeType.Absolute,70)})conversation.RowStyles.Add(size);
+  foreach(var rowStyle in new[]{new RowStyle(SizeType.Absolute,30),new RowStyle(SizeType.Absolute,4),new RowStyle(SizeType.Percent,58),new RowStyle(SizeType.Percent,42),new RowStyle(SizeType.Absolute,108),new RowStyle(SizeType.Absolute,70)})conversation.RowStyles.Add(rowStyle);
   question.Name="CurrentQuestion";question.TextAlign=ContentAlignment.MiddleCenter;counter.TextAlign=state.TextAlign=ContentAlignment.MiddleCenter;
   state.AutoEllipsis=false;state.SizeChanged+=(_,_)=>FitState();
   counter.Margin=progress.Margin=question.Margin=new(0);
@@ -342,7 +342,7 @@ public sealed partial class MainForm:Form
   state.ForeColor=microphone.Listening?Color.FromArgb(24,155,82):Color.Firebrick;
   if(value.Question is {} spoken)
   {
-   var spokenText=!LiveConversation.Contains(spoken.Text,"Ich fasse Ihre Angaben zusammen")&&
+   var spokenText=!LiveConversation.Contains(spoken.Text,LiveConversation.SummaryOpening)&&
     !(session?.Live?.Summarizing??false)?spoken.Text:"ANNA fasst Ihre Angaben zusammen.";
    if(question.Text!=spokenText)answer.Clear();
    question.Text=spokenText;
@@ -369,13 +369,13 @@ public sealed partial class MainForm:Form
  }
  void UpdateActions()
  {
-  var running=!this.running.IsCompleted;if(!running&&preview)running=displayState is VoiceInterviewState.Listening or VoiceInterviewState.Processing or VoiceInterviewState.Speaking;
+  var busy=!running.IsCompleted;if(!busy&&preview)busy=displayState is VoiceInterviewState.Listening or VoiceInterviewState.Processing or VoiceInterviewState.Speaking;
   var locked=settings.TabletLocked;
-  newPatient.Enabled=openArchive.Enabled=!running&&!abortPending;
+  newPatient.Enabled=openArchive.Enabled=!busy&&!abortPending;
   var abortAvailable=!locked&&(FormMode?questionnaire.HasStarted&&!questionnaire.IsComplete:
    session!=null&&!session.IsComplete);
-  chooseAnamnesis.Visible=!locked&&!running;chooseAnamnesis.Enabled=!running&&!abortPending&&!installingUpdate;
-  lockSpeech.Visible=!FormMode&&!locked&&!running;lockSpeech.Enabled=!abortPending&&!installingUpdate;
+  chooseAnamnesis.Visible=!locked&&!busy;chooseAnamnesis.Enabled=!busy&&!abortPending&&!installingUpdate;
+  lockSpeech.Visible=!FormMode&&!locked&&!busy;lockSpeech.Enabled=!abortPending&&!installingUpdate;
   abortInterview.Visible=abortAvailable;
   portraitArea.RowStyles[1].Height=abortAvailable?66:0;
   abortInterview.Enabled=!abortPending&&!installingUpdate;
@@ -385,12 +385,12 @@ public sealed partial class MainForm:Form
    start.Visible=pause.Visible=review.Visible=copy.Visible=exportAnamnesis.Visible=false;root.RowStyles[3].Height=0;
    ApplyLockVisibility();return;
   }
-  setup.Enabled=about.Enabled=!running&&!installingUpdate;
-  setup.Visible=about.Visible=!running;
-  start.Enabled=!running;start.Text=session==null||session.IsComplete?"Gespräch starten":"Gespräch fortsetzen";pause.Enabled=running;
-  review.Enabled=copy.Enabled=!running&&session!=null;
-  start.Visible=!running;pause.Visible=running;review.Visible=copy.Visible=!running&&(session?.HasAnswers??false);
-  exportAnamnesis.Visible=!running&&session!=null&&(session.HasAnswers||answer.Text.Trim().Length>0);
+  setup.Enabled=about.Enabled=!busy&&!installingUpdate;
+  setup.Visible=about.Visible=!busy;
+  start.Enabled=!busy;start.Text=session==null||session.IsComplete?"Gespräch starten":"Gespräch fortsetzen";pause.Enabled=busy;
+  review.Enabled=copy.Enabled=!busy&&session!=null;
+  start.Visible=!busy;pause.Visible=busy;review.Visible=copy.Visible=!busy&&(session?.HasAnswers??false);
+  exportAnamnesis.Visible=!busy&&session!=null&&(session.HasAnswers||answer.Text.Trim().Length>0);
   if(exportAnamnesis.Parent is FlowLayoutPanel controls)FitActionButtons(controls);
   ApplyLockVisibility();
  }
@@ -536,10 +536,10 @@ public sealed partial class MainForm:Form
   questionnaire.SetPatientMode(locked);
   if(!locked)return;
   setup.Visible=about.Visible=abortInterview.Visible=review.Visible=copy.Visible=exportAnamnesis.Visible=false;
-  var running=!this.running.IsCompleted;
-  if(!running&&preview)running=displayState is VoiceInterviewState.Listening or
+  var busy=!running.IsCompleted;
+  if(!busy&&preview)busy=displayState is VoiceInterviewState.Listening or
    VoiceInterviewState.Processing or VoiceInterviewState.Speaking;
-  start.Visible=!FormMode&&!running&&patient!=null&&session?.IsComplete!=true;
+  start.Visible=!FormMode&&!busy&&patient!=null&&session?.IsComplete!=true;
   pause.Visible=false;
   root.RowStyles[3].Height=start.Visible||pause.Visible?76:0;
   summary.Visible=false;
@@ -621,15 +621,15 @@ public sealed partial class MainForm:Form
  AnamnesisRecord? VoiceRecord()
  {
   if(session==null||voicePatient==null||(!session.HasAnswers&&answer.Text.Trim().Length==0))return null;
-  var base_=AnamnesisRecord.FromVoice(session,voicePatient);
+  var record=AnamnesisRecord.FromVoice(session,voicePatient);
   var providerManaged=session.Live!=null;
   var pending=!providerManaged&&session.Current is {} unanswered&&!session.Answers.ContainsKey(unanswered.Id)
    ?answer.Text.Trim():"";
-  if(pending.Length==0)return base_;
-  return base_ with{Complete=false,Confirmed=false,
-   Report=base_.Report+"\r\n\r\nNoch nicht abgeschlossene Antwort:\r\n"+session.Current?.Text+"\r\n"+pending,
-   StateJson=System.Text.Json.JsonSerializer.Serialize(
-    new{PartialState=base_.StateJson,CurrentQuestionId=session.Current?.Id,Pending=pending})};
+  if(pending.Length==0)return record;
+  return record with{Complete=false,Confirmed=false,
+   Report=record.Report+"\r\n\r\nNoch nicht abgeschlossene Antwort:\r\n"+session.Current?.Text+"\r\n"+pending,
+   StateJson=JsonSerializer.Serialize(
+    new{PartialState=record.StateJson,CurrentQuestionId=session.Current?.Id,Pending=pending})};
  }
  bool SaveRecord(AnamnesisRecord record,bool showError)
  {
@@ -838,8 +838,8 @@ public sealed partial class MainForm:Form
  {
   base.OnLoad(e);
   if(preview)return;
-  var work=Screen.FromControl(this).Bounds;
-  MinimumSize=new(Math.Min(MinimumSize.Width,work.Width),Math.Min(MinimumSize.Height,work.Height));
+  var screen=Screen.FromControl(this).Bounds;
+  MinimumSize=new(Math.Min(MinimumSize.Width,screen.Width),Math.Min(MinimumSize.Height,screen.Height));
   EnterFullScreen();
  }
  internal void EnterFullScreen()

@@ -85,7 +85,7 @@ public sealed class NewPatientQuestionnaire : UserControl
         layout.Controls.Add(head, 0, 0);
         questionHelp = new Label { Name = "formQuestionHelp", Dock = DockStyle.Fill, AutoSize = false, Font = new Font("Segoe UI", 13), ForeColor = Color.DimGray, TextAlign = ContentAlignment.TopLeft, Margin = new Padding(0, 6, 0, 6) };
         layout.Controls.Add(questionHelp, 0, 1);
-        validation = new Label { Dock = DockStyle.Top, Font = new Font("Segoe UI", 13), ForeColor = Color.Firebrick, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0, 6, 0, 6) };
+        validation = new Label { Dock = DockStyle.Top, Font = new Font("Segoe UI", 13), ForeColor = AnnaTheme.Warning, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0, 6, 0, 6) };
         layout.Controls.Add(validation, 0, 2);
 
         body = new Panel { Name = "formAnswerArea", Dock = DockStyle.Fill, AutoScroll = true, BackColor = AnnaTheme.Canvas };
@@ -101,7 +101,7 @@ public sealed class NewPatientQuestionnaire : UserControl
         status = new Label { Dock = DockStyle.Top, Font = new Font("Segoe UI", 13), ForeColor = Color.DimGray, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0, 4, 0, 4) };
         layout.Controls.Add(status, 0, 4);
         navigation = new FlowLayoutPanel { Name = "formNavigation", Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, AutoScroll = false, Padding = Padding.Empty, Margin = Padding.Empty, BackColor = AnnaTheme.Canvas };
-        ((Control)navigation).Resize += (_, _) => FitContent();
+        navigation.Resize += (_, _) => FitContent();
         layout.Controls.Add(navigation, 0, 5);
 
         Controls.Add(layout);
@@ -135,8 +135,8 @@ public sealed class NewPatientQuestionnaire : UserControl
     private string DraftText()
     {
         var main = PrimaryDraftText();
-        var compound = otherComplaints?.Text.Trim() ?? "";
-        return draftEdited && compound.Length > 0 ? (main.Length > 0 ? main + "; " : "") + "Sonstiges: " + compound : main;
+        var other = otherComplaints?.Text.Trim() ?? "";
+        return draftEdited && other.Length > 0 ? (main.Length > 0 ? main + "; " : "") + "Sonstiges: " + other : main;
     }
 
     private string PrimaryDraftText()
@@ -233,9 +233,9 @@ public sealed class NewPatientQuestionnaire : UserControl
             var availableWidth = Math.Max(180, layout.ClientSize.Width - layout.Padding.Horizontal);
             foreach (var button in navigation.Controls.OfType<Button>().Where(button => button.Visible))
             {
-                var width2 = button.GetPreferredSize(Size.Empty).Width + button.Margin.Horizontal;
-                if (rowWidth > 0 && (rowWidth + width2) > availableWidth) { rows++; rowWidth = 0; }
-                rowWidth += width2;
+                var buttonWidth = button.GetPreferredSize(Size.Empty).Width + button.Margin.Horizontal;
+                if (rowWidth > 0 && (rowWidth + buttonWidth) > availableWidth) { rows++; rowWidth = 0; }
+                rowWidth += buttonWidth;
             }
             layout.RowStyles[5].Height = rows * 64 + 12;
             foreach (var summary in content.Controls.OfType<SummaryView>().Where(t => t.Name == "formReport"))
@@ -750,7 +750,7 @@ public sealed class NewPatientQuestionnaire : UserControl
         privacyPage = true; closingPage = showingReport = false;
         ResetPage("Datenschutz und Einwilligungen", "Ihre Daten bleiben vertraulich.", "Bitte lesen Sie die Information. Einwilligungen sind freiwillig und einzeln wählbar.");
         content.Controls.Add(new TextBox { Name = "privacyInformation", Text = privacySnapshot.Information(), Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = AnnaTheme.Canvas, ScrollBars = ScrollBars.Vertical, Font = new Font("Segoe UI", 12), Height = 300, Margin = new Padding(0, 0, 0, 18) });
-        AddText("Ich willige ausdrücklich in die jeweils ausgewählte Übermittlung meiner Gesundheitsdaten ein. Sie erfolgt nur im für meine Behandlung erforderlichen Umfang und an die mit mir konkret abgestimmten Beteiligten. Die Einwilligungen gelten bis zu meinem Widerruf. Ich kann sie jederzeit ohne Begründung einzeln oder insgesamt gegenüber der Praxis für die Zukunft widerrufen. Die bisher rechtmäßige Verarbeitung bleibt davon unberührt. Gesetzliche Pflichten bestehen unabhängig davon fort.", 12);
+        AddText(PracticePrivacy.ConsentIntro, 12);
         consentChoices = [.. PracticePrivacy.Choices.Select((value, i) => new FormCheckBox { Name = "consent" + i, Text = value, Font = new Font("Segoe UI", 12), Height = 120, Margin = new Padding(0, 0, 0, 12), Checked = session!.Consent?.Choices.ElementAtOrDefault(i) == true })];
         foreach (var choice in consentChoices) content.Controls.Add(choice);
         signer = AddInput("Erklärung abgegeben von (Patient/in bzw. gesetzliche Vertretung)", "consentSigner", session!.Consent?.Signer ?? session.Patient.Name);
