@@ -70,7 +70,7 @@ public sealed class GptLiveInterview:IInterviewRun
                 {
                     started=true;
                     receiving=ReceiveLoopAsync(receiveLifetime.Token);
-                    if(message.GetProperty("session").GetProperty("model").GetString()!="gpt-live-1")
+                    if(message.GetProperty("session").GetProperty("model").GetString()!=GptLiveConnection.Model)
                     {
                         throw new InvalidDataException("Die Sprachsitzung verwendet nicht GPT-Live 1.");
                     }
@@ -143,12 +143,12 @@ public sealed class GptLiveInterview:IInterviewRun
                 bool outputQuiet=(now-lastOutput).TotalMilliseconds>=timing.OutputQuietMs&&(now-lastCaption).TotalMilliseconds>=timing.TranscriptQuietMs;
                 if(playing&&gotVoice&&output.Count==0&&!audio.IsSpeaking&&outputQuiet)
                 {
-                    string answerText=caption.ToString().Trim();
-                    if(answerText.Length==0)
+                    string assistantText=caption.ToString().Trim();
+                    if(assistantText.Length==0)
                     {
                         throw new IOException("GPT-Live hat Sprache ohne lesbaren Gesprächsverlauf geliefert. Bitte Test erneut starten.");
                     }
-                    dialogue.AddAssistant(answerText);
+                    dialogue.AddAssistant(assistantText);
                     caption.Clear();
                     playing=gotVoice=false;
                     if(dialogue.IsComplete)
@@ -156,8 +156,8 @@ public sealed class GptLiveInterview:IInterviewRun
                         session.CompleteLive();
                         break;
                     }
-                    current=new Question("live-"+Guid.NewGuid().ToString("N"),"GPT-Live 1",answerText);
-                    if(!dialogue.Summarizing&&LiveConversation.RequestsAnswer(answerText))
+                    current=new Question("live-"+Guid.NewGuid().ToString("N"),"GPT-Live 1",assistantText);
+                    if(!dialogue.Summarizing&&LiveConversation.RequestsAnswer(assistantText))
                     {
                         BeginListening(now);
                     }
@@ -333,8 +333,8 @@ public sealed class GptLiveInterview:IInterviewRun
                 }
                 break;
             case "session.delegation.created":
-                string name=message.GetProperty("delegation").GetProperty("id").GetString()!;
-                await connection.SendAsync(GptLiveConnection.Instruction("Es gibt keinen Hintergrundagenten. Führe die Voranamnese selbst fort. Stelle genau eine noch offene passende Frage oder fasse die Angaben zum Abschluss zusammen. Keine Werkzeuge und keine Delegation verwenden.",name),token);
+                string delegationId=message.GetProperty("delegation").GetProperty("id").GetString()!;
+                await connection.SendAsync(GptLiveConnection.Instruction("Es gibt keinen Hintergrundagenten. Führe die Voranamnese selbst fort. Stelle genau eine noch offene passende Frage oder fasse die Angaben zum Abschluss zusammen. Keine Werkzeuge und keine Delegation verwenden.",delegationId),token);
                 break;
             case "error":
                 throw new IOException("GPT-Live hat einen Steuerbefehl abgelehnt. Bitte Test pausieren und erneut starten.");
@@ -342,8 +342,7 @@ public sealed class GptLiveInterview:IInterviewRun
     }
     public static bool IsFinishRequest(string text)
     {
-        string clean=new(text.ToLowerInvariant().Where(c=>char.IsLetter(c)||char.IsWhiteSpace(c)).ToArray());
-        string value=clean.Trim();
+        string value=new string(text.ToLowerInvariant().Where(c=>char.IsLetter(c)||char.IsWhiteSpace(c)).ToArray()).Trim();
         return value=="befragung beenden"||
             value=="gespräch beenden"||
             value=="bitte beenden"||
@@ -360,11 +359,11 @@ public sealed class GptLiveInterview:IInterviewRun
                 if(kind is "session.usage.updated"or"session.closed")
                 {
                     if(message.TryGetProperty("usage",out JsonElement usage)&&usage.TryGetProperty("seconds",out JsonElement seconds)&&
-                       seconds.TryGetDouble(out double text)&&!double.IsNaN(text)&&!double.IsInfinity(text)&&text>=0)
+                       seconds.TryGetDouble(out double value)&&!double.IsNaN(value)&&!double.IsInfinity(value)&&value>=0)
                     {
-                        VoiceSeconds=text;
+                        VoiceSeconds=value;
                     }
-                    if(Kind(message)=="session.closed")
+                    if(kind=="session.closed")
                     {
                         Finalized=true;
                         closed.TrySetResult();

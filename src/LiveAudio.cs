@@ -93,7 +93,7 @@ public sealed partial class LiveAudioDevice : ILiveAudio, IDisposable
         for (var i = 0; i + 1 < bytes.Length; i += 2)
         {
             var sample = BitConverter.ToInt16(bytes.Slice(i, 2));
-            sum += (double)sample * sample;
+            sum += sample * sample;
         }
         return bytes.Length >= 2 ? Math.Sqrt(sum / (bytes.Length / 2)) : 0;
     }

@@ -8,7 +8,7 @@ namespace ANNA;
 public sealed class LiveAvatarView : UserControl, ILiveAvatarPlayback
 {
     private readonly WebView2 browser = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.FromArgb(230, 239, 241) };
-    private readonly string profile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Sytezo-ANNA-Live", Guid.NewGuid().ToString("N"));
+    private readonly string profile = Path.Combine(Path.GetTempPath(), "Sytezo-ANNA-Live", Guid.NewGuid().ToString("N"));
     private bool ready, streamStarted;
     public bool IsBusy { get; private set; }
     public string? Error { get; private set; }

@@ -14,10 +14,10 @@ static class Program
         using var single = new Mutex(true, @"Local\Sytezo.ANNA.GptLiveTest", out var firstInstance);
         if (!firstInstance)
         {
-            if (EventWaitHandle.TryOpenExisting(@"Local\Sytezo.ANNA.Activate", out var running))
-                using (running)
+            if (EventWaitHandle.TryOpenExisting(@"Local\Sytezo.ANNA.Activate", out var activation))
+                using (activation)
                 {
-                    running.Set();
+                    activation.Set();
                     return;
                 }
             MessageBox.Show("Eine ältere ANNA-Version ist noch geöffnet. Bitte diese beenden und ANNA erneut starten.", "ANNA");

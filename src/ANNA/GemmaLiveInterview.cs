@@ -80,7 +80,7 @@ public sealed class GemmaLiveInterview : IInterviewRun
                     if (Kind(message) != "session.started") continue;
                     started = true;
                     receiving = ReceiveLoopAsync(receiveLifetime.Token);
-                    if (message.GetProperty("session").GetProperty("model").GetString() != "gpt-live-1")
+                    if (message.GetProperty("session").GetProperty("model").GetString() != GptLiveConnection.Model)
                         throw new InvalidDataException("Die Sprachsitzung verwendet nicht GPT-Live 1.");
                 }
             }
@@ -277,7 +277,7 @@ public sealed class GemmaLiveInterview : IInterviewRun
                         seconds.TryGetDouble(out var value) &&
                         !double.IsNaN(value) && !double.IsInfinity(value) && value >= 0)
                         VoiceSeconds = value;
-                    if (Kind(message.Value) == "session.closed")
+                    if (kind == "session.closed")
                     {
                         Finalized = true;
                         closed.TrySetResult();
