@@ -100,7 +100,7 @@ public sealed class AnamnesisArchive
 
     private static T ReadEncrypted<T>(string path, byte[] entropy)
     {
-        if (new FileInfo(path).Length > 33558528L)
+        if (new FileInfo(path).Length > 32L * 1024 * 1024 + 4096)
             throw new InvalidDataException("Die Archivdatei ist zu groß.");
         var data = ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser);
         try { return JsonSerializer.Deserialize<T>(data) ?? throw new InvalidDataException("Die Archivdatei ist leer."); }
@@ -113,7 +113,7 @@ public sealed class AnamnesisArchive
         var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            if (data.Length > 33554432)
+            if (data.Length > 32 * 1024 * 1024)
                 throw new InvalidDataException("Die Anamnese ist zu groß für das Archiv.");
             var protectedData = ProtectedData.Protect(data, entropy, DataProtectionScope.CurrentUser);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);

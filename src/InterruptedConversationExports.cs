@@ -95,7 +95,7 @@ public sealed class InterruptedConversationExports
                 }
                 catch (Exception ex)
                 {
-                    Status = ex is AuthenticationException || ex is WindowsNetworkException or HttpRequestException or IOException or TaskCanceledException
+                    Status = ex is AuthenticationException or WindowsNetworkException or HttpRequestException or IOException or TaskCanceledException
                         ? "Abbruchprotokoll gesichert; Versand wird beim nächsten Start erneut versucht."
                         : UserFacingErrorClassifier.Classify(ex).Guidance;
                     return;

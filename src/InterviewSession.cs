@@ -166,7 +166,7 @@ public sealed class InterviewSession
         if (!IsComplete) text.AppendLine("Befragung noch nicht abgeschlossen.");
         if (Mode == InterviewMode.NewPatient)
         {
-            text.AppendLine("Vorlage: Anamnesebogen-checkupoptimiert.odt · Abschnitt Aktuelle Beschwerden nicht abgefragt.");
+            text.AppendLine($"Vorlage: {NewPatientProfile.Source} · Abschnitt Aktuelle Beschwerden nicht abgefragt.");
             if (EndRequested) text.AppendLine("Auf Wunsch vorzeitig beendet; offene Angaben bleiben unbekannt.");
         }
         if (Mode == InterviewMode.ComplaintGuided)

@@ -9,12 +9,12 @@ public static class AnamnesisExport
 {
     private static readonly object fontLock = new();
 
-    public static string FileName(FormPatient p)
+    public static string FileName(FormPatient patient)
     {
         string Safe(string value) => new(value.Trim().Take(70).Select(c => Path.GetInvalidFileNameChars().Contains(c) || char.IsControl(c) ? '_' : c).ToArray());
-        p.Validate();
-        var date = DateTime.ParseExact(p.BirthDate, ["d.M.yyyy", "dd.MM.yyyy"], System.Globalization.CultureInfo.GetCultureInfo("de-DE"), System.Globalization.DateTimeStyles.None).ToString("dd.MM.yyyy");
-        return $"{Safe(p.LastName)}-{Safe(p.FirstName)}-{date}";
+        patient.Validate();
+        var date = DateTime.ParseExact(patient.BirthDate, ["d.M.yyyy", "dd.MM.yyyy"], System.Globalization.CultureInfo.GetCultureInfo("de-DE"), System.Globalization.DateTimeStyles.None).ToString("dd.MM.yyyy");
+        return $"{Safe(patient.LastName)}-{Safe(patient.FirstName)}-{date}";
     }
 
     public static void AskExport(IWin32Window owner, AnamnesisRecord record)
@@ -127,9 +127,9 @@ public static class AnamnesisExport
                     continue;
                 }
                 bool isTitle = original.Length > 0 && original.Length < 105 && original.EndsWith(':');
-                bool deniedComplaint = original.TrimStart([' ', '•']).StartsWith("Nicht eingewilligt:", StringComparison.Ordinal);
-                var brush = deniedComplaint ? XBrushes.Firebrick : XBrushes.Black;
-                var font = isTitle || deniedComplaint ? bold : regular; var line = original.Replace("–", "-").Replace("—", "-").Replace('\t', ' ');
+                bool deniedConsent = original.TrimStart([' ', '•']).StartsWith("Nicht eingewilligt:", StringComparison.Ordinal);
+                var brush = deniedConsent ? XBrushes.Firebrick : XBrushes.Black;
+                var font = isTitle || deniedConsent ? bold : regular; var line = original.Replace("–", "-").Replace("—", "-").Replace('\t', ' ');
                 if (line.Length == 0) { y += 8; continue; }
                 do
                 {
@@ -150,12 +150,12 @@ public static class AnamnesisExport
                 if (isTitle) y += 2;
             }
             graphics?.Dispose();
-            for (int page_index = 0; page_index < document.PageCount; page_index++)
+            for (int pageIndex = 0; pageIndex < document.PageCount; pageIndex++)
             {
-                var pdfPage = document.Pages[page_index];
+                var pdfPage = document.Pages[pageIndex];
                 using var footer = XGraphics.FromPdfPage(pdfPage, XGraphicsPdfPageOptions.Append);
                 footer.DrawString("Vertrauliche Patientenangaben | ärztlich zu prüfen", small, XBrushes.Gray, new XPoint(46, pdfPage.Height.Point - 28));
-                footer.DrawString($"Seite {page_index + 1} / {document.PageCount}", small, XBrushes.Gray, new XRect(46, pdfPage.Height.Point - 39, pdfPage.Width.Point - 92, 14), XStringFormats.TopRight);
+                footer.DrawString($"Seite {pageIndex + 1} / {document.PageCount}", small, XBrushes.Gray, new XRect(46, pdfPage.Height.Point - 39, pdfPage.Width.Point - 92, 14), XStringFormats.TopRight);
             }
             document.Save(path);
         }

@@ -82,7 +82,7 @@ internal static partial class PreviewCapture
         for (var index = 2_400; index < 12_000; index++)
             BitConverter.GetBytes((short)(6_000 * Math.Sin(index * Math.PI / 8))).CopyTo(samples, index * 2);
         position = 12_000;
-        using var playback = new SpeechPlayback(new VoiceAudio(samples, 24_000), () => position);
+        using var playback = new SpeechPlayback(new VoiceAudio(samples, LiveAudioDevice.SampleRate), () => position);
         avatar.SetSpeechPlayback(playback);
         Pump(160);
         if (avatar.MouthOpening < .1)

@@ -21,15 +21,14 @@ internal static partial class PreviewCapture
                 Concern = "Husten und Atemwegsbeschwerden",
                 FollowUpQuestions = "Seit wann besteht der Husten?\nHaben Sie Fieber?"
             }];
-            var settingsForDraft = savedSettings;
             var store = new SettingsStore(root);
-            using var settings = new SettingsForm(settingsForDraft, store);
+            using var settings = new SettingsForm(savedSettings, store);
             settings.Show();
             var tabs = Descendants(settings).OfType<TabControl>().Single();
             tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Name == "conversationInstructionsTab");
             Application.DoEvents();
             ((TextBox)Element(settings, "instructionName")).Text = "Husten – Praxisablauf";
-            if (settingsForDraft.ConversationInstructions[0].Name != "Husten")
+            if (savedSettings.ConversationInstructions[0].Name != "Husten")
                 throw new InvalidOperationException("Draft changed saved configuration before Save.");
             Click(settings, "addInstruction");
             ((TextBox)Element(settings, "instructionName")).Text = "Rückenschmerzen";
@@ -111,13 +110,13 @@ internal static partial class PreviewCapture
                 form.ArchiveObserverForChecks = archive.Save;
                 form.AutomaticExportForChecks = exportAndPdf;
                 form.Show(); form.ShowPreview(state); Application.DoEvents();
-                var home = (NewPatientQuestionnaire)form.Controls.Find("newPatientQuestionnaire", true).Single();
-                if (!archive.List().Any(h => h.Id == home.Session!.Id) || archive.Load(home.Session!.Id).Confirmed)
+                var questionnaire = (NewPatientQuestionnaire)form.Controls.Find("newPatientQuestionnaire", true).Single();
+                if (!archive.List().Any(h => h.Id == questionnaire.Session!.Id) || archive.Load(questionnaire.Session!.Id).Confirmed)
                     throw new InvalidOperationException("Completed form was not saved automatically before confirmation.");
                 if (form.Controls.Find("copyQuestionnaire", true).Single().Text != "Kopieren")
                     throw new InvalidOperationException("Form copy caption incorrect.");
                 ((Button)form.Controls.Find("confirmQuestionnaire", true).Single()).PerformClick();
-                if (!archive.Load(home.Session!.Id).Confirmed || form.Controls.Find("newQuestionnaire", true).Length != 0
+                if (!archive.Load(questionnaire.Session!.Id).Confirmed || form.Controls.Find("newQuestionnaire", true).Length != 0
                     || form.Controls.Find("saveQuestionnaire", true).Length != 0)
                     throw new InvalidOperationException("Confirmation was not autosaved or removed buttons remain.");
                 form.Close();
@@ -150,7 +149,7 @@ internal static partial class PreviewCapture
                 throw new InvalidOperationException("All three anamnesis types must export as PDF too.");
             foreach (var pdf in pdfs)
             {
-                using var document = PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+                using var document = PdfReader.Open(pdf, PdfDocumentOpenMode.Import);
                 if (document.PageCount < 1)
                     throw new InvalidOperationException("Automatic PDF is unreadable.");
             }

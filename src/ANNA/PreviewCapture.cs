@@ -76,8 +76,8 @@ internal static partial class PreviewCapture
                         if (form.Controls.Find(removedSpeechButton, true).Single().Visible)
                             throw new InvalidOperationException("Speech button shown in form mode: " + removedSpeechButton);
                     var questionLabel = (Label)form.Controls.Find("formQuestion", true).Single();
-                    patientHeight = TextRenderer.MeasureText(questionLabel.Text, questionLabel.Font, new(questionLabel.Width - 12, int.MaxValue), TextFormatFlags.WordBreak).Height;
-                    if (patientHeight > questionLabel.Height - 8)
+                    var questionHeight = TextRenderer.MeasureText(questionLabel.Text, questionLabel.Font, new(questionLabel.Width - 12, int.MaxValue), TextFormatFlags.WordBreak).Height;
+                    if (questionHeight > questionLabel.Height - 8)
                         throw new InvalidOperationException("Form question clipped: " + state);
                     foreach (var button in Descendants(questionnaire).OfType<Button>().Where(b => b.Visible))
                     {
@@ -250,7 +250,7 @@ internal static partial class PreviewCapture
         }
         File.WriteAllText(Path.Combine(directory, "ui-checks.json"), JsonSerializer.Serialize(new
         {
-            checks = checks,
+            checks,
             voice = "Gemini 3.8 Live / Aoede · lokaler Test",
             failures = 0,
             warnings = 0

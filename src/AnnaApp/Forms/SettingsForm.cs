@@ -58,11 +58,11 @@ sealed class SettingsForm : Form
         Add(voice, AnnaTheme.Label("Zuhören, Rückfragen und Zusammenfassung über Sytezo.\n\nNormales Sprechtempo · warm und freundlich\nUnsere ANNA-Figur wird lokal animiert.", 12), 160);
         var device = new ComboBox { Name = "microphoneSelection", DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat };
         device.Items.Add("Windows-Standardmikrofon");
-        for (var device_index = 0; device_index < WaveIn.DeviceCount; device_index++) device.Items.Add(WaveIn.GetCapabilities(device_index).ProductName);
+        for (var index = 0; index < WaveIn.DeviceCount; index++) device.Items.Add(WaveIn.GetCapabilities(index).ProductName);
         device.SelectedIndex = Math.Clamp(settings.Microphone + 1, 0, device.Items.Count - 1);
         Add(voice, AnnaTheme.Label("Eingabegerät", 12, true), 34); Add(voice, device, 54);
-        var voiceTest = AnnaTheme.Label("Die Sprachsitzung verwendet den Google-Cloud-EU-Endpunkt. Es erfolgt kein automatischer Wechsel auf einen globalen Endpunkt oder ein anderes Modell.", 12);
-        Add(voice, voiceTest, 110);
+        var endpointNote = AnnaTheme.Label("Die Sprachsitzung verwendet den Google-Cloud-EU-Endpunkt. Es erfolgt kein automatischer Wechsel auf einen globalen Endpunkt oder ein anderes Modell.", 12);
+        Add(voice, endpointNote, 110);
         Add(voice, AnnaTheme.Label("Formular-Fragebögen übertragen keine Antworten an eine KI. Anamnesen werden lokal verschlüsselt archiviert. Die ANNA-Figur wird lokal animiert; ihr Bild wird nicht an Google übertragen. Die EU-Region ist keine automatische Zusage einer aufbewahrungsfreien Verarbeitung beim Anbieter.", 11), 130);
 
         var findings = Stack(Tab("Fragebögen"));
@@ -272,10 +272,9 @@ sealed class SettingsForm : Form
         {
             foreach (var label in parent.Controls.OfType<Label>())
             {
-                var text = label.Text; var font = label.Font;
-                const int horizontalMargin = 50;
-                var measured = TextRenderer.MeasureText(text, font,
-                    new Size(Math.Max(horizontalMargin, parent.ClientSize.Width - 8), int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                const int minimumWidth = 50;
+                var measured = TextRenderer.MeasureText(label.Text, label.Font,
+                    new Size(Math.Max(minimumWidth, parent.ClientSize.Width - 8), int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
                 var minimum = measured.Height + label.Margin.Vertical + 4;
                 parent.RowStyles[parent.GetRow(label)].Height = Math.Max((int)label.Tag, minimum);
             }
