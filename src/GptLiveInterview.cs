@@ -107,7 +107,7 @@ public sealed class GptLiveInterview:IInterviewRun
                 if(listening&&newAnswer&&inputQuiet&&user?.Text is{Length:>0})
                 {
                     VoiceCommand command=VoiceInterview.Command(user.Text);
-                    if(command is VoiceCommand.Cancel or VoiceCommand.Help)
+                    if(command is VoiceCommand.Pause or VoiceCommand.Help)
                     {
                         dialogue.RemoveEmptyOrCommand(user);
                         user=null;
@@ -202,7 +202,7 @@ public sealed class GptLiveInterview:IInterviewRun
                 }
                 await Task.Delay(timing.PollMs,token);
             }
-            Report(session.HandoffRequired?VoiceInterviewState.HandoffRequired:VoiceInterviewState.Completed,session.HandoffRequired?"Bitte jetzt das Praxis-Team persönlich ansprechen · Mikrofon aus":"Vielen Dank. Bitte geben Sie das Gerät an das Praxis-Team zurück.");
+            Report(session.HandoffRequired?VoiceInterviewState.Handoff:VoiceInterviewState.Complete,session.HandoffRequired?"Bitte jetzt das Praxis-Team persönlich ansprechen · Mikrofon aus":"Vielen Dank. Bitte geben Sie das Gerät an das Praxis-Team zurück.");
         }
         catch(OperationCanceledException)when(token.IsCancellationRequested)
         {

@@ -4,12 +4,11 @@ namespace ANNA;
 
 public enum AnamnesisKind { Conversation, NewPatientForm, ComplaintForm }
 public enum InterviewMode { PreAnamnesis, NewPatient, ComplaintGuided }
-public enum FormAnswerState { Answered, Unknown, NoneApply, Skipped, Provided = Answered }
-public enum VoiceCommand { Answer, Repeat, Skip, Back, Help, Pause, Cancel = Pause }
+public enum FormAnswerState { Answered, Unknown, NoneApply, Skipped }
+public enum VoiceCommand { Answer, Repeat, Skip, Back, Help, Pause }
 public enum VoiceInterviewState
 {
-    Ready, Speaking, Listening, Processing, Paused, Complete, Handoff, Error,
-    Completed = Complete, Finished = Complete, HandoffRequired = Handoff
+    Ready, Speaking, Listening, Processing, Paused, Complete, Handoff, Error
 }
 
 public sealed record IntakeTopic(string Id, string Section, string Question, string Guidance);

@@ -163,7 +163,7 @@ public sealed class GemmaLiveInterview : IInterviewRun
                 }
                 await Task.Delay(timing.PollMs, token);
             }
-            Report(session.HandoffRequired ? VoiceInterviewState.Handoff : VoiceInterviewState.Completed, session.HandoffRequired ? "Bitte jetzt das Praxis-Team persönlich ansprechen · Mikrofon aus" : "Vielen Dank. Bitte geben Sie das Gerät an das Praxis-Team zurück.");
+            Report(session.HandoffRequired ? VoiceInterviewState.Handoff : VoiceInterviewState.Complete, session.HandoffRequired ? "Bitte jetzt das Praxis-Team persönlich ansprechen · Mikrofon aus" : "Vielen Dank. Bitte geben Sie das Gerät an das Praxis-Team zurück.");
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {

@@ -64,7 +64,7 @@ public sealed class FormQuestionnaireSession
             Selected = answer.SelectedFields.ToArray(),
             Values = answer.FieldValues.ToDictionary(x => x.Key, x => x.Value.Trim())
         };
-        var next = previous.Kind == "jn" && answer.State == FormAnswerState.Provided &&
+        var next = previous.Kind == "jn" && answer.State == FormAnswerState.Answered &&
                    answer.Yes == false && answer.OtherComplaints.Trim().Length == 0
             ? previous.NextFalse : previous.NextTrue;
         // Medikamentenplan vorhanden → Nein-Zweig nehmen.
@@ -74,7 +74,7 @@ public sealed class FormQuestionnaireSession
         // anzugeben — die Nachfragen entfallen.
         var activityQs = Definition.Nodes.Where(n => n.ActivityQuestion).ToArray();
         bool activityAllDenied = activityQs.Length > 0 && activityQs.All(n =>
-            answers.TryGetValue(n.Id, out var a) && a.State == FormAnswerState.Provided && a.Yes == false);
+            answers.TryGetValue(n.Id, out var a) && a.State == FormAnswerState.Answered && a.Yes == false);
         while (!Definition.IsTerminal(next) && Definition.Node(next.Value).SkipIfNoActivity && activityAllDenied)
             next = Definition.Node(next.Value).NextTrue;
         if (Definition.IsTerminal(next)) { Position = route.Count; return; }
@@ -97,7 +97,7 @@ public sealed class FormQuestionnaireSession
         if (answer.OtherComplaints.Length > 6000 ||
             (!ComplaintsOnly && !question.AsksComplaints && answer.OtherComplaints.Trim().Length > 0))
             throw new ArgumentException("Die Angabe zu anderen Beschwerden passt nicht zu dieser Frage.");
-        if (answer.State != FormAnswerState.Provided)
+        if (answer.State != FormAnswerState.Answered)
         {
             if (answer.Yes is not null || !string.IsNullOrWhiteSpace(answer.Text) || answer.SelectedFields.Length != 0 ||
                 answer.FieldValues.Count != 0)
@@ -178,7 +178,7 @@ public sealed class FormQuestionnaireSession
     {
         var label = PrimaryAnswerText(id);
         return answers.TryGetValue(id, out var a) && a.OtherComplaints.Length > 0
-            ? (a.State == FormAnswerState.Provided && (a.Yes.HasValue || a.Text.Length > 0 || a.SelectedFields.Length > 0 || a.FieldValues.Count > 0)
+            ? (a.State == FormAnswerState.Answered && (a.Yes.HasValue || a.Text.Length > 0 || a.SelectedFields.Length > 0 || a.FieldValues.Count > 0)
                 ? label + "; "
                 : "") + "Sonstiges: " + a.OtherComplaints
             : label;
@@ -243,7 +243,7 @@ public sealed class FormQuestionnaireSession
         var a = answers[node.Id];
         if (a.MedicationPlanAvailable) { yield return "Medikamentenplan vorhanden."; yield break; }
         bool hasOther = a.OtherComplaints.Length > 0;
-        if (a.State != FormAnswerState.Provided || a.Yes == false)
+        if (a.State != FormAnswerState.Answered || a.Yes == false)
         {
             if (hasOther) yield return "Sonstiges: " + a.OtherComplaints;
             else yield return node.AsksComplaints ? "Beschwerden verneint." : node.MainText + " — " + AnswerText(node.Id);

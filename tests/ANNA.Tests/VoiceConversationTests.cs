@@ -19,7 +19,7 @@ public sealed class VoiceConversationTests : IDisposable
 
         var interview = await ConverseAsync(session);
 
-        Assert.Equal(VoiceInterviewState.Finished, interview.State);
+        Assert.Equal(VoiceInterviewState.Complete, interview.State);
         Assert.True(session.IsComplete && !session.HandoffRequired && interview.Finalized);
         Assert.Equal(answers, session.Live!.Turns.Where(t => t.Role == "user").Select(t => t.Text));
         Assert.All(answers, answer => Assert.Contains(answer, session.Live.Summary));
