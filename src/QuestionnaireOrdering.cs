@@ -70,7 +70,7 @@ public static class QuestionnaireOrdering
 	}
 	Post(d.StartNodeId);
 	var joins = new List<(long Root, long Join, HashSet<long> Members)>();
-	foreach (var n in d.Nodes.Where(n => n.Kind == "jn" && Normalize(d, n.NextTrue) != Normalize(d, n.NextFalse)))
+	foreach (var n in d.Nodes.Where(n => post.ContainsKey(n.Id) && n.Kind == "jn" && Normalize(d, n.NextTrue) != Normalize(d, n.NextFalse)))
 	{
 		var a = Normalize(d, n.NextTrue);
 		var b = Normalize(d, n.NextFalse);

@@ -200,7 +200,9 @@ public sealed class QuestionnaireEditor : Form
         try
         { definition = store.Load(template.SelectedIndex == 1); dirty = false; RefreshList();
             feedback.Text = "Frage wählen, bearbeiten und übernehmen. Vorlage speichern erhält die Änderungen auch nach Updates."; }
-        catch (Exception ex) when (ex is IOException or JsonException) { feedback.Text = ex.Message; }
+        catch (Exception ex) when (ex is IOException or JsonException)
+        { definition = QuestionnaireStore.Default(template.SelectedIndex == 1); dirty = false; RefreshList();
+            feedback.Text = ex.Message + " Angezeigt wird die mitgelieferte Vorlage."; }
     }
 
     private void RefreshList(long? focus = null)

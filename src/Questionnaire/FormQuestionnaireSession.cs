@@ -122,7 +122,7 @@ public sealed class FormQuestionnaireSession
             throw new ArgumentException(question.Id == 3L
                 ? "Bitte eine Körpergröße zwischen 100 und 230 cm eingeben."
                 : "Bitte ein Gewicht zwischen 30 und 300 kg eingeben.");
-        if (question.Kind == "zahl" && (!FormMeasurements.TryValue(answer.Text, out var number) ||
+        if (question.Kind == "zahl" && (!FormMeasurements.TryValue(answer.Text.Trim(), out var number) ||
             number < question.Minimum || number > question.Maximum))
             throw new ArgumentException("Bitte einen Wert innerhalb des zulässigen Bereichs eingeben.");
         if (question.Kind is "node" or "auswahl")

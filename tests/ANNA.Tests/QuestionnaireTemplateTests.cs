@@ -39,7 +39,40 @@ public class QuestionnaireTemplateTests
         Assert.Equal(300, session.Current!.Id);
         session.Submit(new(FormAnswerState.Answered, null, "", [3, 11]));
         Assert.Equal("familie", session.Current!.Key);
+        var spaced = new FormQuestionnaireSession(definition);
+        spaced.Submit(new(FormAnswerState.Answered, null, " 175 "));
+        Assert.Equal(6, spaced.Current!.Id);
     }
+
+    [Fact]
+    public void MovingAQuestionPassesOverAnUnreachableBranch()
+    {
+        var definition = QuestionnaireStore.Default(false);
+        // An unreachable yes/no question whose branch leads to a missing question.
+        definition.Nodes.Add(new FormQuestion { Id = 9001, Kind = "jn", Text = "Nicht erreichbar?", NextTrue = 9002 });
+        var moved = QuestionnaireOrdering.MoveBefore(definition, 3, null);
+        Assert.Equal([3L, 9001L], moved.Nodes.Skip(moved.Nodes.Count - 2).Select(n => n.Id));
+    }
+
+    [Fact]
+    public void EditorShowsTheChosenTemplateWhenTheSavedOneCannotBeRead() => Ui.Run(() =>
+    {
+        var store = new QuestionnaireStore(Path.Combine(Path.GetTempPath(), "anna-templates-" + Guid.NewGuid().ToString("N")));
+        Directory.CreateDirectory(store.DirectoryPath);
+        File.WriteAllText(store.FilePath(false), "{ kaputt");
+        try
+        {
+            using var editor = new QuestionnaireEditor(store);
+            editor.Show();
+            var list = (DataGridView)editor.Controls.Find("questionList", true).Single();
+            var template = (ComboBox)editor.Controls.Find("questionnaireTemplate", true).Single();
+            Assert.Equal(QuestionnaireStore.Default(false).Nodes.Count, list.Rows.Count);
+            template.SelectedIndex = 1;
+            template.SelectedIndex = 0;
+            Assert.Equal(QuestionnaireStore.Default(false).Nodes.Count, list.Rows.Count);
+        }
+        finally { Directory.Delete(store.DirectoryPath, true); }
+    });
 
     [Fact]
     public void OrderingHasNoLoop()
