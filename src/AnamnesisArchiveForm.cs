@@ -90,7 +90,7 @@ public sealed class AnamnesisArchiveForm : Form
             report.Text = selected.Report.ReplaceLineEndings(Environment.NewLine);
             status.Text = $"Gespeichert am {selected.UpdatedAt:dd.MM.yyyy HH:mm} · {selected.Patient.LastName}, {selected.Patient.FirstName}";
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException or ArgumentException or InvalidDataException)
         { status.Text = "Diese Anamnese kann nicht gelesen werden. Die Datei bleibt erhalten."; }
     }
 

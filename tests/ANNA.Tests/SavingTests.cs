@@ -1,4 +1,5 @@
 using ANNA;
+using ANNA.Tests;
 using PdfSharp.Pdf.IO;
 
 public sealed class SavingTests : IDisposable
@@ -66,6 +67,26 @@ public sealed class SavingTests : IDisposable
         Assert.Equal("Abbruchprotokoll zur Netzwerkübertragung versendet.", exports.Status);
         Assert.Contains("Rückenschmerzen", File.ReadAllText(Assert.Single(Directory.GetFiles(options.Directory))));
     }
+
+    [Fact]
+    public void Archive_window_reports_a_record_file_that_fails_its_checks() => Ui.Run(() =>
+    {
+        var archive = new AnamnesisArchive(directory);
+        var other = record with { Id = Guid.NewGuid() };
+        archive.Save(record);
+        archive.Save(other);
+        // The file of `other` now holds `record`, with its old time, so the index still lists it.
+        var otherFile = Path.Combine(directory, $"{other.Id:N}.anna");
+        var written = File.GetLastWriteTimeUtc(otherFile);
+        File.Copy(Path.Combine(directory, $"{record.Id:N}.anna"), otherFile, true);
+        File.SetLastWriteTimeUtc(otherFile, written);
+        using var form = new AnamnesisArchiveForm(archive);
+        form.Show();
+        var patients = (TreeView)form.Controls.Find("archivePatients", true).Single();
+        patients.SelectedNode = patients.Nodes[0].Nodes.Cast<TreeNode>().Single(n => ((AnamnesisHeader)n.Tag).Id == other.Id);
+        Assert.Contains(form.Controls.OfType<Control>().SelectMany(Descendants), c => c.Text == "Diese Anamnese kann nicht gelesen werden. Die Datei bleibt erhalten.");
+        static IEnumerable<Control> Descendants(Control c) => c.Controls.Cast<Control>().SelectMany(Descendants).Prepend(c);
+    });
 
     [Fact]
     public void Validate_refuses_unusable_settings()

@@ -54,6 +54,36 @@ public class SettingsTests
     });
 
     [Fact]
+    public void UnlockInThePreviewLeavesTheSavedSettingsAlone() => Ui.Run(() =>
+    {
+        var profile = Path.Combine(Path.GetTempPath(), "anna-profile-" + Guid.NewGuid().ToString("N"));
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile); // Mono's LocalApplicationData
+        using var answer = new System.Windows.Forms.Timer { Interval = 50 };
+        answer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<UnlockDialog>().FirstOrDefault() is not { } dialog) return;
+            ((TextBox)dialog.Controls.Find("unlockCode", true).Single()).Text = "0246";
+            ((Button)dialog.Controls.Find("acceptUnlock", true).Single()).PerformClick();
+        };
+        try
+        {
+            using var form = new MainForm(designMode: true);
+            form.Show();
+            form.PreviewLock(true);
+            answer.Start();
+            ((Button)form.Controls.Find("lockTablet", true).Single()).PerformClick();
+            Assert.True(form.Controls.Find("patientPanel", true).Single().Visible);
+            Assert.False(File.Exists(Path.Combine(profile, "Sytezo", "ANNA", "einstellungen.bin")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+            if (Directory.Exists(profile)) Directory.Delete(profile, true);
+        }
+    });
+
+    [Fact]
     public void GuardSlowsRepeatedWrongCodes()
     {
         var hash = TabletLockCode.Create("0246");

@@ -515,7 +515,7 @@ public sealed partial class MainForm:Form
   using var dialog=new UnlockDialog(settings.TabletCodeHash,unlockGuard);
   if(dialog.ShowDialog(this)!=DialogResult.OK)return;
   settings.TabletLocked=false;
-  try{new SettingsStore().Save(settings);}
+  try{if(!preview)new SettingsStore().Save(settings);}
   catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or
    System.Security.Cryptography.CryptographicException)
   {
