@@ -142,8 +142,8 @@ Abschließende Gesprächsregel: Patientenrückfragen zuerst kurz und verständli
             var a = BitConverter.ToInt16(pcm24k, source);
             var b = BitConverter.ToInt16(pcm24k, source + 2);
             var c = BitConverter.ToInt16(pcm24k, source + 4);
-            BitConverter.TryWriteBytes(result.AsSpan(source / 3 * 2, 2), (short)((2 * a + b) / 3));
-            BitConverter.TryWriteBytes(result.AsSpan(source / 3 * 2 + 2, 2), (short)((b + 2 * c) / 3));
+            BitConverter.TryWriteBytes(result.AsSpan(source / 3 * 2, 2), (short)((3 * a + b) / 4));
+            BitConverter.TryWriteBytes(result.AsSpan(source / 3 * 2 + 2, 2), (short)((b + 3 * c) / 4));
         }
         return new { realtimeInput = new { audio = new { mimeType = "audio/pcm;rate=16000", data = Convert.ToBase64String(result) } } };
     }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 using Sytezo.StandIns;
 
 namespace ANNA.Tests;
@@ -70,6 +71,16 @@ public sealed class VoiceConversationTests : IDisposable
         var summary = session.Summary();
         Assert.Contains("Was führt Sie zu uns? — Übersprungen; keine Aussage erhoben.", summary);
         Assert.Contains("Haben Sie weitere Beschwerden? — Antwort unklar; bitte persönlich nachfragen.", summary);
+    }
+
+    [Fact]
+    public void MicrophoneAudioIsResampledToEvenlySpacedSamples()
+    {
+        var ramp = Enumerable.Range(0, 12).SelectMany(i => BitConverter.GetBytes((short)(i * 12))).ToArray();
+        var message = JsonSerializer.SerializeToElement(GeminiLiveConnection.Audio(ramp));
+        var pcm = Convert.FromBase64String(message.GetProperty("realtimeInput").GetProperty("audio").GetProperty("data").GetString()!);
+        var samples = Enumerable.Range(0, pcm.Length / 2).Select(i => BitConverter.ToInt16(pcm, 2 * i)).ToArray();
+        Assert.All(samples.Zip(samples.Skip(1), (a, b) => b - a), step => Assert.Equal(18, step));
     }
 
     public void Dispose()
